@@ -1,0 +1,160 @@
+using System;
+using Deedle;
+using System.Linq;
+using System.Collections.Generic;
+using FSharp.Stats;
+using FSharp.Stats.Testing;
+using Microsoft.FSharp.Core;
+using Plotly.NET;
+
+namespace MetaXa
+{
+    public static partial class Stats
+    {
+        public static partial class Imputation
+        {
+            public static partial class SimpleSampling
+            {
+                /// <summary>
+                /// Learns spread versus log2 mean from the columns of grouped, shows two charts,
+                /// and returns a frame where each column's values are replaced by sampled values
+                /// per factor level. minCountsForVarEst is not read here.
+                /// </summary>
+                public static Frame<string, string> computeColumnWiseUsing(
+                    FSharpFunc<double, FSharpFunc<double, double>> sampleFunction,
+                    int minCountsForVarEst,
+                    FSharpOption<double> quantileForLowMean,
+                    FSharpFunc<IEnumerable<Tuple<double, double>>, FSharpFunc<double, double>> learnVarianceMeanDependence,
+                    Frame<Tuple<string, string>, string> grouped)
+                {
+                    // sort coming from grouping is lost
+                    var sortedKeyValues =
+                            (from kv in grouped.GetColumns<double>().Observations
+                                 select Tuple.Create(kv.Value.Mean(), kv.Value.StdDev()) into kv
+                             where kv.Item2 != 0.0
+                             select kv)
+                            .OrderBy(kv => kv.Item1)
+                            .Select(kv =>
+                                Tuple.Create(
+                                    Math.Log(kv.Item1, 2.0),
+                                    kv.Item2))
+                            .ToArray();
+
+                    // Tukey fences with k = 1.5 on the spread values only; with quartiles 0.2 and
+                    // 0.4 the borders are 0.2 - 0.3 and 0.4 + 0.3.
+                    var outlierBorders =
+                        Outliers.tukey(1.5, sortedKeyValues.Select(kv => kv.Item2).ToArray());
+
+                    // Strict comparisons drop values lying exactly on a border as well as outside
+                    // it, so the fit sees only points inside the fences.
+                    var sortedKeyValuesFiltered =
+                        sortedKeyValues.Where(kv => kv.Item2 > outlierBorders.Lower && kv.Item2 < outlierBorders.Upper).ToArray();
+
+                    // The learned function maps a log2 mean to a spread, so later calls must pass
+                    // values on the same scale as Item1.
+                    var dependence = learnVarianceMeanDependence.Invoke(sortedKeyValuesFiltered);
+
+                    // Predictions reuse the filtered, sorted x values, so the fitted spline is
+                    // drawn left to right without reordering.
+                    var prediction =
+                        sortedKeyValuesFiltered
+                            .Select(kv => Tuple.Create(kv.Item1, dependence.Invoke(kv.Item1)))
+                            .ToArray();
+
+                    var means =
+                        sortedKeyValuesFiltered
+                            .Select(kv => kv.Item1)
+                            .ToArray();
+
+                    var cvs =
+                        sortedKeyValuesFiltered
+                            .Select(kv => kv.Item2)
+                            .ToArray();
+
+                    var msChart =
+                        Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("CV")).Invoke(
+                            Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(mean Abundance)")).Invoke(
+                                Chart.Combine(new[]
+                                {
+                                    Chart.WithTraceInfo(FSharpOption<string>.Some("mean to CV empirical")).Invoke(
+                                        Chart.Combine(new[] { Chart2D.Chart.PointDensity<double, double>(means, cvs) })),
+                                    Chart.WithTraceInfo(FSharpOption<string>.Some("mean Vs. CV fitted")).Invoke(
+                                        Chart2D.Chart.Spline<double, double, IConvertible>(prediction))
+                                })));
+
+                    // Stays None when no quantile is asked for, and is not used after the charts
+                    // are built.
+                    FSharpOption<double> lowMeanQuantile = null;
+
+                    // Undo the log2 so quantiles are read in raw abundance; a log2 mean of 3 gives
+                    // back 8.
+                    var actualMeans = sortedKeyValuesFiltered.Select(kv => kv.Item1).Select(m => Math.Pow(2.0, m)).ToArray();
+                    GenericChart.GenericChart chart;
+                    if (quantileForLowMean == null)
+                    {
+                        lowMeanQuantile = null;
+                        // Steps 0.05 through 0.95, nineteen quantile positions for the chart.
+                        var quant05 =
+                            Operators.OperatorIntrinsics.RangeDouble(0.05, 0.05, 0.95)
+                                .ToArray()
+                                .Select(quantile =>
+                                    Tuple.Create(
+                                        quantile,
+                                        Quantile.compute(quantile, actualMeans)))
+                                .ToArray();
+                        chart =
+                            Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(
+                                Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(
+                                    Chart.Combine(new[]
+                                    {
+                                        Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(
+                                            Chart2D.Chart.Point<double, double, IConvertible>(quant05))
+                                    })));
+                    }
+                    else
+                    {
+                        var num = quantileForLowMean.Value;
+                        // The abundance at the chosen quantile, marked as its own point over the
+                        // quantile curve.
+                        var denom = Quantile.compute(num, actualMeans);
+                        lowMeanQuantile = FSharpOption<double>.Some(denom);
+                        var quant05 =
+                            Operators.OperatorIntrinsics.RangeDouble(0.05, 0.05, 0.95)
+                                .ToArray()
+                                .Select(q => Tuple.Create(q, Quantile.compute(q, actualMeans)))
+                                .ToArray();
+                        chart =
+                            Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(
+                                Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(
+                                    Chart.Combine(new[]
+                                    {
+                                        Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(
+                                            Chart2D.Chart.Point<double, double, IConvertible>(quant05)),
+                                        Chart.WithTraceInfo(FSharpOption<string>.Some("selected quantile")).Invoke(
+                                            Chart2D.Chart.Point<double, double, IConvertible>(new[] { num }, new[] { denom }))
+                                    })));
+                    }
+
+                    // Each value t is passed to sampleFunction together with dependence(t), so t
+                    // must be on the log2 scale the fit was learned on for the spread to match.
+                    FSharpFunc<IEnumerable<double>, IEnumerable<double>> sampleSome =
+                        FSharpFunc<IEnumerable<double>, IEnumerable<double>>.FromConverter(
+                            enumT => enumT.Select(t => sampleFunction.Invoke(t).Invoke(dependence.Invoke(t))));
+                    // Built from the unfiltered columns of grouped, so columns dropped by the zero
+                    // spread or outlier filters are still sampled here.
+                    var estimationFrame =
+                        MetaXaCore.Map.mapColWiseGroupedByFactorLevels(
+                            sampleSome,
+                            Deedle.Frame.FromColumns(grouped.GetColumns<double>().Observations));
+
+                    // Charts are shown only after sampling finishes, so a failure while sampling
+                    // shows nothing.
+                    Chart.Show(msChart);
+                    Chart.Show(chart);
+
+                    return estimationFrame;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using Deedle;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using Plotly.NET;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace App
+{
+    /// <summary>
+    /// Each chart reads columns by name: IsCandidate, MeanAbundance, MeanR, ProtName and StDevR,
+    /// plus qValue for the volcano plot.
+    /// </summary>
+    public static class Plotting
+    {
+        /// <summary>
+        /// Overlays three traces: all proteins, the candidates, and proteins whose name is exactly
+        /// in highlightList. Later traces are drawn over earlier ones, so candidate and highlighted
+        /// points sit on top of the full scatter.
+        /// </summary>
+        public static GenericChart.GenericChart plotMA(FSharpList<string> highlightList, Frame<string, string> f)
+        {
+            // retrieve data
+            var tmp = f.Rows.Values.Select(RowToStatMapper);
+            // Materialised once because the array is enumerated several times below; without it
+            // every row would be remapped for each trace.
+            var values = tmp.ToArray();
+            // all
+            var chart8 = Chart2D.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), MultiText: FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)));
+            // filter candidates
+            var chart10 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidatesNoStabw")).Invoke(
+                Chart2D.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanAbundance), values.Where(x => x.IsCandidate).Select(x => x.MeanR), FSharpOption<string>.Some("points"),
+                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName))));
+            // filter highlight
+            var chart11 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidates Reci")).Invoke(
+                Chart2D.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanAbundance), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), FSharpOption<string>.Some("points"),
+                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)),
+                    TextPosition: FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight)));
+
+            var l = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)")).Invoke(
+                Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(
+                    GenericChart.combine(new[] { chart8, chart10, chart11 })));
+
+            return l;
+        }
+        /// <summary>
+        /// The row key type is left generic because only column values are read. The y value is
+        /// -log10(qValue). A q of 0 gives +Infinity, which is capped at 4 so the point still plots;
+        /// q = 0.001 gives 3. A NaN q stays NaN.
+        /// </summary>
+        public static GenericChart.GenericChart plotVulcano<a>(FSharpList<string> highlightList, Frame<a, string> f)
+        {
+            // retrieve data
+            var tmp = f.Rows.Values.Select(RowToStatWithQMapper);
+            // Materialised once for the same reason as in plotMA.
+            var values = tmp.ToArray();
+            // all
+            var chart12 = Chart2D.Chart.Point<double, double, string>(values.Select(x => x.MeanR),
+                    values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
+                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName))
+                    );
+            // filter candidates
+            var chart13 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidatesNoStabw")).Invoke(
+                Chart2D.Chart.Point<double, double, string>(
+                values.Where(x => x.IsCandidate).Select(x => x.MeanR),
+                    values.Where(x => x.IsCandidate).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
+                    FSharpOption<string>.Some("points"),
+                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName))));
+            // filter highlight
+            var chart15 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidates Reci")).Invoke(
+                Chart2D.Chart.Point<double, double, string>(
+                values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR),
+                    values.Where(x => highlightList.Contains(x.ProtName)).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
+                    FSharpOption<string>.Some("points"),
+                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)),
+                    TextPosition: FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight)));
+
+            var l = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)")).Invoke(
+                Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(
+                    GenericChart.combine(new[] { chart12, chart13, chart15 })));
+            return l;
+        }
+        public static GenericChart.GenericChart plotHisto(Frame<string, string> f)
+        {
+            // retrieve data
+            var tmp = f.Rows.Values.Select(RowToStatNoNameMapper);
+            var values = tmp.ToArray();
+            // frequency
+            var frequencies = values.Select(x => x.MeanR).Where(x => !double.IsNaN(x)).ToArray();
+            // NaN ratios are dropped first so they cannot reach the bandwidth or the bins. nrd0
+            // derives the bin width from the spread of the remaining ratios.
+            var freq = FSharp.Stats.Distributions.Frequency.create(FSharp.Stats.Distributions.Bandwidth.nrd0(frequencies), frequencies);
+            // The frequency result is an F# Map ordered by bin key, so the columns come out in
+            // ascending ratio order.
+            var chart = Chart2D.Chart.Column<double, int, IConvertible, IConvertible, IConvertible>(MapModule.ToSeq(freq));
+            return Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(chart);
+        }
+
+        /// <summary>
+        /// Missing numeric cells become NaN and a missing name becomes "", so rows with gaps still
+        /// map. IsCandidate is read with no default.
+        /// </summary>
+        private static ProteinStat<bool, double, double, string, double> RowToStatMapper(ObjectSeries<string> s)
+        {
+            return new ProteinStat<bool, double, double, string, double>(
+                s.GetAs<bool>("IsCandidate"),
+                s.GetAs<double>("MeanAbundance", double.NaN),
+                s.GetAs<double>("MeanR", double.NaN),
+                s.GetAs<string>("ProtName", ""),
+                s.GetAs<double>("StDevR", double.NaN));
+        }
+
+        private static ProteinStatWithQ<bool, double, double, string, double, double> RowToStatWithQMapper(ObjectSeries<string> s)
+        {
+            return new ProteinStatWithQ<bool, double, double, string, double, double>(
+                s.GetAs<bool>("IsCandidate"),
+                s.GetAs<double>("MeanAbundance", double.NaN),
+                s.GetAs<double>("MeanR", double.NaN),
+                s.GetAs<string>("ProtName", ""),
+                s.GetAs<double>("qValue", double.NaN),
+                s.GetAs<double>("StDevR", double.NaN));
+        }
+
+        /// <summary>
+        /// The name is left empty because the histogram only uses MeanR.
+        /// </summary>
+        private static ProteinStat<bool, double, double, string, double> RowToStatNoNameMapper(ObjectSeries<string> s)
+        {
+            return new ProteinStat<bool, double, double, string, double>(
+                s.GetAs<bool>("IsCandidate"),
+                s.GetAs<double>("MeanAbundance", double.NaN),
+                s.GetAs<double>("MeanR", double.NaN),
+                "",
+                s.GetAs<double>("StDevR", double.NaN));
+        }
+    }
+}
