@@ -24,12 +24,12 @@ namespace MetaXa
             /// </summary>
             public static Deedle.Frame<string, string> foldColWiseGroupedByFactorLevels(FSharpFunc<IEnumerable<double>, double> operation, Deedle.Frame<Tuple<string, string>, string> grouped)
             {
-                Deedle.Series<string, Deedle.Series<string, double>> folded = Deedle.SeriesModule.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Series<string, double>>((newKey, data) =>
+                Deedle.Series<string, Deedle.Series<string, double>> folded = Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Series<string, double>>((newKey, data) =>
                 {
                     // Transposing turns each data column into a row, so the operation sees all
                     // samples of one group for a single column.
                     Deedle.Frame<string, string> transposed = Deedle.FrameModule.Transpose(data);
-                    Tuple<IEnumerable<string>, IEnumerable<IEnumerable<FSharpOption<double>>>> rows = FSharpAux.Seq.unzip(Deedle.SeriesModule.GetObservations(Deedle.SeriesModule.Map(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, IEnumerable<FSharpOption<double>>>((k, s) => Deedle.SeriesModule.GetAllValues(s.As<double>())), transposed.Rows)));
+                    Tuple<IEnumerable<string>, IEnumerable<IEnumerable<FSharpOption<double>>>> rows = FSharpAux.Seq.unzip(Deedle.Series.GetObservations(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, IEnumerable<FSharpOption<double>>>((k, s) => Deedle.Series.GetAllValues(s.As<double>())), transposed.Rows)));
                     // Missing values reach the operation as NaN, so the operation decides whether
                     // NaN propagates or is ignored.
                     double[] values = ArrayModule.OfSeq(SeqModule.Map(operation, SeqModule.Map(FuncConvert.FromFunc<IEnumerable<FSharpOption<double>>, IEnumerable<double>>(x => SeqModule.Map(FuncConvert.FromFunc<FSharpOption<double>, double>(v => v != null ? v.Value : double.NaN), x)), rows.Item2)));

@@ -15,7 +15,7 @@ namespace MetaXa
             /// </summary>
             public static IEnumerable<Tuple<string, Deedle.Frame<string, string>>> splitByGroupedFactors(Deedle.Frame<Tuple<string, string>, string> colDataGroupedByFactorLevels, Deedle.Frame<string, string> data)
             {
-                return Deedle.SeriesModule.GetObservations(Deedle.FrameModule.Nest(Deedle.FrameModule.GroupRowsUsing(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, string>((k, s) => Microsoft.FSharp.Collections.SeqModule.Find(FuncConvert.FromFunc<Tuple<string, string>, bool>(x => string.Equals(x.Item2, k)), colDataGroupedByFactorLevels.RowKeys).Item1), data)));
+                return Deedle.Series.GetObservations(Deedle.FrameModule.Nest(Deedle.FrameModule.GroupRowsUsing(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, string>((k, s) => Microsoft.FSharp.Collections.SeqModule.Find(FuncConvert.FromFunc<Tuple<string, string>, bool>(x => string.Equals(x.Item2, k)), colDataGroupedByFactorLevels.RowKeys).Item1), data)));
             }
         }
     }

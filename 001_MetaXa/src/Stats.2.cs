@@ -72,14 +72,14 @@ namespace MetaXa
                             .ToArray();
 
                     var msChart =
-                        Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("CV")).Invoke(
-                            Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(mean Abundance)")).Invoke(
-                                Chart.Combine(new[]
+                        Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("CV"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                            Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(mean Abundance)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                                Chart.combine(new[]
                                 {
-                                    Chart.WithTraceInfo(FSharpOption<string>.Some("mean to CV empirical")).Invoke(
-                                        Chart.Combine(new[] { Chart2D.Chart.PointDensity<double, double>(means, cvs) })),
-                                    Chart.WithTraceInfo(FSharpOption<string>.Some("mean Vs. CV fitted")).Invoke(
-                                        Chart2D.Chart.Spline<double, double, IConvertible>(prediction))
+                                    Chart.withTraceInfo(FSharpOption<string>.Some("mean to CV empirical"), null, null, null, null, null).Invoke(
+                                        Chart.combine(new[] { Plotly.NET.Chart2D_Splom.Chart.PointDensity<double, double>(means, cvs, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null) })),
+                                    Chart.withTraceInfo(FSharpOption<string>.Some("mean Vs. CV fitted"), null, null, null, null, null).Invoke(
+                                        Plotly.NET.Chart2D_Scatter.Chart.Spline<double, double, IConvertible>(prediction, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null))
                                 })));
 
                     // Stays None when no quantile is asked for, and is not used after the charts
@@ -89,7 +89,7 @@ namespace MetaXa
                     // Undo the log2 so quantiles are read in raw abundance; a log2 mean of 3 gives
                     // back 8.
                     var actualMeans = sortedKeyValuesFiltered.Select(kv => kv.Item1).Select(m => Math.Pow(2.0, m)).ToArray();
-                    GenericChart.GenericChart chart;
+                    GenericChart chart;
                     if (quantileForLowMean == null)
                     {
                         lowMeanQuantile = null;
@@ -103,12 +103,12 @@ namespace MetaXa
                                         Quantile.compute(quantile, actualMeans)))
                                 .ToArray();
                         chart =
-                            Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(
-                                Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(
-                                    Chart.Combine(new[]
+                            Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                                Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                                    Chart.combine(new[]
                                     {
-                                        Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(
-                                            Chart2D.Chart.Point<double, double, IConvertible>(quant05))
+                                        Chart.withTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance"), null, null, null, null, null).Invoke(
+                                            Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(quant05, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null))
                                     })));
                     }
                     else
@@ -124,14 +124,14 @@ namespace MetaXa
                                 .Select(q => Tuple.Create(q, Quantile.compute(q, actualMeans)))
                                 .ToArray();
                         chart =
-                            Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(
-                                Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(
-                                    Chart.Combine(new[]
+                            Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                                Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                                    Chart.combine(new[]
                                     {
-                                        Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(
-                                            Chart2D.Chart.Point<double, double, IConvertible>(quant05)),
-                                        Chart.WithTraceInfo(FSharpOption<string>.Some("selected quantile")).Invoke(
-                                            Chart2D.Chart.Point<double, double, IConvertible>(new[] { num }, new[] { denom }))
+                                        Chart.withTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance"), null, null, null, null, null).Invoke(
+                                            Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(quant05, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null)),
+                                        Chart.withTraceInfo(FSharpOption<string>.Some("selected quantile"), null, null, null, null, null).Invoke(
+                                            Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(new[] { num }, new[] { denom }, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null))
                                     })));
                     }
 
@@ -149,8 +149,8 @@ namespace MetaXa
 
                     // Charts are shown only after sampling finishes, so a failure while sampling
                     // shows nothing.
-                    Chart.Show(msChart);
-                    Chart.Show(chart);
+                    Chart.show(msChart);
+                    Chart.show(chart);
 
                     return estimationFrame;
                 }

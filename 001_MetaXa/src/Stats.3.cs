@@ -23,7 +23,7 @@ namespace MetaXa
                     public static Deedle.Frame<string, string> medianOfRatiosWide(Deedle.Frame<string, string> data)
                     {
                         var adjustments =
-                            Frame.FromColumns<string, string, Deedle.Series<string, double>>(
+                            Frame.FromColumns<string, string, double>(
                                 data
                                     .DropSparseColumns()
                                     .GetColumns<double>()
@@ -33,22 +33,29 @@ namespace MetaXa
                         var medianOfAdjustments = Deedle.Stats.median<string, string>(adjustments.Transpose());
 
                         var fig =
-                            Plotly.NET.Chart2D.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(
-                                Deedle.SeriesModule.GetObservations(medianOfAdjustments));
-                        fig = Plotly.NET.Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId")).Invoke(fig);
+                            Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Deedle.Series.GetObservations(medianOfAdjustments), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+                        fig = Plotly.NET.Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(fig);
                         // Opens the chart as a side effect on every call, before the table is
                         // returned.
-                        Plotly.NET.Chart.Show(
-                            Plotly.NET.Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor.")).Invoke(fig));
+                        Plotly.NET.Chart.show(
+                            Plotly.NET.Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor."), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(fig));
 
                         var correctionFactorPerSample = medianOfAdjustments;
                         // Division aligns each column with the factors by row key. Rows without a
                         // factor come out missing. This uses every column of data, including
                         // sparse ones left out of the factors.
-                        return Frame.FromColumns<string, string, Deedle.Series<string, double>>(
+                        return Frame.FromColumns<string, string, double>(
                             data
                                 .GetColumns<double>()
                                 .Select(column => column.Value / correctionFactorPerSample));
+                    }
+
+                    /// <summary>
+                    /// The column's values divided by their geometric mean.
+                    /// </summary>
+                    static Deedle.Series<string, double> ratiosToGeometricMean(string key, Deedle.Series<string, double> column)
+                    {
+                        return column / js(column.Values.GetEnumerator(), 0, 0.0);
                     }
                 }
             }

@@ -13,6 +13,7 @@ namespace MetaXa
 {
     public static partial class Stats
     {
+#if OLD_VERSION_SIMPLESAMPLING // closures of the old computeColumnWiseUsing: left out of the build (README)
         public static partial class Imputation
         {
             public static partial class SimpleSampling
@@ -500,6 +501,7 @@ namespace MetaXa
                 }
             }
         }
+#endif
 
         [CompilationMapping(SourceConstructFlags.Module)]
         public static class Testing
@@ -553,7 +555,7 @@ namespace MetaXa
                     {
                         // Each column of grouped is tested on its own. The result is one series of
                         // p-values per column, keyed by the column name.
-                        Series<string, Series<string, double>> columnResults = SeriesModule.Map<string, Series<Tuple<string, string>, double>, Series<string, double>>(new da(postHoc), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
+                        Series<string, Series<string, double>> columnResults = Series.Map<string, Series<Tuple<string, string>, double>, Series<string, double>>(new da(postHoc), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
                         // The column names become the row keys of the output. Columns of the
                         // output come from the keys of each result series, so rows with differing
                         // keys leave missing cells.
@@ -657,6 +659,36 @@ namespace MetaXa
                         internal da(FSharpFunc<double[][], FSharpFunc<double[][], double[]>> postHoc)
                         {
                             this.postHoc = postHoc;
+                        }
+
+                        /// <summary>
+                        /// Groups the column by the group part of the row key, in row order, and
+                        /// tests every pair of groups with the weights 1 and -1.
+                        /// </summary>
+                        public override Series<string, double> Invoke(string columnKey, Series<Tuple<string, string>, double> column)
+                        {
+                            string[] groups = ArrayModule.Distinct(ArrayModule.Map(FSharpFunc<Tuple<string, string>, string>.FromConverter(k => k.Item1), ArrayModule.OfSeq(column.Keys)));
+                            double[][] data = ArrayModule.Map(FSharpFunc<string, double[]>.FromConverter(g => cv.jq.Invoke(column.Where(kv => string.Equals(kv.Key.Item1, g)))), groups);
+                            List<Tuple<string, string>> pairs = new List<Tuple<string, string>>();
+                            List<double[]> contrasts = new List<double[]>();
+                            for (int i = 0; i < groups.Length; i++)
+                            {
+                                for (int j = i + 1; j < groups.Length; j++)
+                                {
+                                    double[] weights = new double[groups.Length];
+                                    weights[i] = 1.0;
+                                    weights[j] = -1.0;
+                                    pairs.Add(new Tuple<string, string>(groups[i], groups[j]));
+                                    contrasts.Add(weights);
+                                }
+                            }
+                            double[] significances = postHoc.Invoke(contrasts.ToArray()).Invoke(data);
+                            string[] names = new string[pairs.Count];
+                            for (int i = 0; i < names.Length; i++)
+                            {
+                                names[i] = cz.jr.Invoke(pairs[i], significances[i]).Item1;
+                            }
+                            return new Series<string, double>(names, significances);
                         }
                     }
                 }
