@@ -158,3 +158,89 @@ module PostHoc =
             let se = sqrt ((Array.map2 (fun ci (g: float[]) -> abs ci * msWithin / float g.Length) c data |> Array.sum) / 2.0)
             let q = abs l / se
             { L = l; Statistic = q; Significance = 1.0 - studentizedRangeCdf (float data.Length) dfWithin q }) contrasts estimates
+
+/// SAM (significance analysis of microarrays) for two unpaired classes.
+module SAM =
+    type SAM = { ID: string; RelDiff: float; Si: float; Statistics: float; QValue: float }
+
+    type SAMResult =
+        { S0: float
+          Pi0: float
+          Delta: float
+          UpperCut: float
+          LowerCut: float
+          PosSigBioitem: SAM[]
+          NegSigBioitem: SAM[]
+          NonSigBioitem: SAM[]
+          /// The expected scores in ascending order, paired with NegSig, NonSig, PosSig.
+          AveragePermutations: float[] }
+
+    /// Difference of the class means (second minus first) and the pooled standard error.
+    let private relDiffAndSi (x1: float[]) (x2: float[]) =
+        let n1, n2 = float x1.Length, float x2.Length
+        let m1, m2 = Array.average x1, Array.average x2
+        let ss = (x1 |> Array.sumBy (fun x -> (x - m1) ** 2.0)) + (x2 |> Array.sumBy (fun x -> (x - m2) ** 2.0))
+        m2 - m1, sqrt ((1.0 / n1 + 1.0 / n2) * ss / (n1 + n2 - 2.0))
+
+    /// Count of the values of an ascending array that are at least t.
+    let private countAtLeast (sorted: float[]) t =
+        let mutable lo, hi = 0, sorted.Length
+        while lo < hi do
+            let mid = (lo + hi) / 2
+            if sorted.[mid] < t then lo <- mid + 1 else hi <- mid
+        sorted.Length - lo
+
+    /// d = (mean2 - mean1) / (s + s0), s0 the median of the positive s; iterations permutations of the sample
+    /// labels drawn from rnd give the expected scores, pi0 and a q-value for every item.
+    let twoClassUnpaired (iterations: int) (fdr: float) (data1: (string * float[])[]) (data2: (string * float[])[]) (rnd: System.Random) : SAMResult =
+        let ids = data1 |> Array.map fst
+        let rows = Array.map2 (fun (_, a: float[]) (_, b: float[]) -> Array.append a b) data1 data2
+        let n1 = (snd data1.[0]).Length
+        let observedRS = Array.map2 (fun (_, a) (_, b) -> relDiffAndSi a b) data1 data2
+        let s0 = observedRS |> Array.map snd |> Array.filter (fun s -> s > 0.0) |> Array.sort |> fun s -> if s.Length = 0 then 0.0 else (s.[(s.Length - 1) / 2] + s.[s.Length / 2]) / 2.0
+        let score (r, s) = r / (s + s0)
+        let observed = observedRS |> Array.map score
+        let finite = observed |> Array.filter (System.Double.IsNaN >> not)
+        let m = finite.Length
+        let permuted =
+            Array.init iterations (fun _ ->
+                let order = Array.init rows.[0].Length id
+                for i in order.Length - 1 .. -1 .. 1 do
+                    let j = rnd.Next(i + 1)
+                    let t = order.[i]
+                    order.[i] <- order.[j]
+                    order.[j] <- t
+                rows
+                |> Array.map (fun row -> score (relDiffAndSi (Array.init n1 (fun i -> row.[order.[i]])) (Array.init (row.Length - n1) (fun i -> row.[order.[n1 + i]]))))
+                |> Array.filter (System.Double.IsNaN >> not)
+                |> Array.sort)
+        let expected = Array.init m (fun i -> permuted |> Array.averageBy (fun p -> if i < p.Length then p.[i] else nan))
+        let pooled = permuted |> Array.concat |> Array.sort
+        let q25, q75 = FSharp.Stats.Quantile.compute 0.25 pooled, FSharp.Stats.Quantile.compute 0.75 pooled
+        let pi0 = min 1.0 (float (finite |> Array.filter (fun d -> d >= q25 && d <= q75) |> Array.length) / (0.5 * float m))
+        let pooledAbs = pooled |> Array.map abs |> Array.sort
+        let observedAbs = finite |> Array.map abs |> Array.sort
+        let fdrAt t = min 1.0 (pi0 * float (countAtLeast pooledAbs t) / float iterations / float (countAtLeast observedAbs t))
+        // q-value: the smallest FDR of any threshold at or below the item's |d|.
+        let qOfAbs = observedAbs |> Array.map fdrAt |> Array.scan min 1.0 |> Array.tail
+        let qOf d = if System.Double.IsNaN d then nan else qOfAbs.[System.Array.BinarySearch(observedAbs, abs d) |> fun i -> if i < 0 then ~~~i else i]
+        let items =
+            Array.init ids.Length (fun i -> { ID = ids.[i]; RelDiff = fst observedRS.[i]; Si = snd observedRS.[i]; Statistics = observed.[i]; QValue = qOf observed.[i] })
+            |> Array.partition (fun x -> not (System.Double.IsNaN x.Statistics))
+            |> fun (scored, unscored) -> Array.append (Array.sortBy (fun x -> x.Statistics) scored) unscored
+        let significant x = x.QValue < fdr
+        let pos = items |> Array.filter (fun x -> significant x && x.Statistics > 0.0)
+        let neg = items |> Array.filter (fun x -> significant x && x.Statistics < 0.0)
+        let nonSig = items |> Array.filter (significant >> not)
+        let sortedFinite = Array.sort finite
+        let gaps = Array.map2 (fun d e -> abs (d - e)) sortedFinite expected
+        let sigGaps = gaps |> Array.indexed |> Array.filter (fun (i, _) -> i < neg.Length || i >= m - pos.Length) |> Array.map snd
+        { S0 = s0
+          Pi0 = pi0
+          Delta = (if sigGaps.Length > 0 then Array.min sigGaps elif m > 0 then Array.max gaps else 0.0)
+          UpperCut = (if pos.Length > 0 then pos.[0].Statistics elif m > 0 then Array.max finite else 0.0)
+          LowerCut = (if neg.Length > 0 then neg.[neg.Length - 1].Statistics elif m > 0 then Array.min finite else 0.0)
+          PosSigBioitem = pos
+          NegSigBioitem = neg
+          NonSigBioitem = nonSig
+          AveragePermutations = expected }

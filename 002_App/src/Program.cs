@@ -313,12 +313,12 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   Console.WriteLine("Normalize Data");
   // Bait and control are normalized separately. The input is transposed so that samples become
   // rows, and each call returns the frame plus three charts.
-  Tuple<Frame<string, string>, GenericChart.GenericChart, GenericChart.GenericChart, GenericChart.GenericChart> baitNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIBait]));
-  Tuple<Frame<string, string>, GenericChart.GenericChart, GenericChart.GenericChart, GenericChart.GenericChart> controlNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIControl]));
+  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> baitNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIBait]));
+  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> controlNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIControl]));
   Frame<string, string> medianNormedData = FrameModule.Merge<string, string>(baitNormalization.Item1, controlNormalization.Item1);
-  GenericChart.GenericChart before = GenericChart.combine(FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item2), FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item2), FSharpList<GenericChart.GenericChart>.Empty)));
-  GenericChart.GenericChart correctionGC = GenericChart.combine(FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item3), FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item3), FSharpList<GenericChart.GenericChart>.Empty)));
-  GenericChart.GenericChart after = GenericChart.combine(FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item4), FSharpList<GenericChart.GenericChart>.Cons(Chart.WithTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item4), FSharpList<GenericChart.GenericChart>.Empty)));
+  GenericChart before = Chart.combine(FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item2), FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item2), FSharpList<GenericChart>.Empty)));
+  GenericChart correctionGC = Chart.combine(FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item3), FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item3), FSharpList<GenericChart>.Empty)));
+  GenericChart after = Chart.combine(FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item4), FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item4), FSharpList<GenericChart>.Empty)));
   Console.WriteLine("Impute Data");
   Tuple<string, string>[] bioRepGroups = ArrayModule.Map<QNode, Tuple<string, string>>(new IntensityLabelMapper(qi), allSamples);
   Tuple<string, string>[] bioReps = ArrayModule.Map<QNode, Tuple<string, string>>(new BioRepLabelMapper(qi), allSamples);
@@ -345,11 +345,11 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   string[] preImputationLabels = ArrayModule.OfSeq<string>(dataForAnalysis_1.ColumnKeys);
   // Histograms of the data before imputation: log2 of the raw analysis columns, with missing
   // entries still NaN. Labels are looked up by column position.
-  RowVector<GenericChart.GenericChart> preImputationHistograms = MatrixModule.Generic.mapiCols<double, GenericChart.GenericChart>(new ColumnHistogramMapper(preImputationLabels), MatrixModule.ofJaggedArray(FrameModule.MapValues<double, double, string, string>(Log2AbundanceMapper.Instance, dataForAnalysis_1).ToJaggedArray<double>()));
-  GenericChart.GenericChart combinedPre = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(TitleText: FSharpOption<string>.Some("log2 Abundance")).Invoke(GenericChart.combine(preImputationHistograms));
+  RowVector<GenericChart> preImputationHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new ColumnHistogramMapper(preImputationLabels), MatrixModule.ofJaggedArray(FrameModule.MapValues<double, double, string, string>(Log2AbundanceMapper.Instance, dataForAnalysis_1).ToJaggedArray<double>()));
+  GenericChart combinedPre = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2 Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(preImputationHistograms));
   string[] imputedLabels = ArrayModule.OfSeq<string>(transposed.ColumnKeys);
-  RowVector<GenericChart.GenericChart> imputedHistograms = MatrixModule.Generic.mapiCols<double, GenericChart.GenericChart>(new RawHistogramMapper(imputedLabels), MatrixModule.ofJaggedArray(transposed.ToJaggedArray<double>()));
-  GenericChart.GenericChart combinedAfter = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(TitleText: FSharpOption<string>.Some("log2 Abundance")).Invoke(GenericChart.combine(imputedHistograms));
+  RowVector<GenericChart> imputedHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new RawHistogramMapper(imputedLabels), MatrixModule.ofJaggedArray(transposed.ToJaggedArray<double>()));
+  GenericChart combinedAfter = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2 Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(imputedHistograms));
   Console.WriteLine("perform Quantile Normalization:" + (performNorm ? "true" : "false"));
   Frame<string, string> normalizedData;
   if (performNorm) {
@@ -365,13 +365,13 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   string[] preNormLabels = ArrayModule.OfSeq<string>(normalizedData.ColumnKeys);
   // Drawn from transposed while the labels come from normalizedData. Both share the column order
   // of transposed, so the labels line up.
-  RowVector<GenericChart.GenericChart> preNormHistograms = MatrixModule.Generic.mapiCols<double, GenericChart.GenericChart>(new SampleHistogramMapper(preNormLabels), MatrixModule.ofJaggedArray(transposed.ToJaggedArray<double>()));
-  GenericChart.GenericChart quantilePreNorm = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(TitleText: FSharpOption<string>.Some("log2 Abundance")).Invoke(GenericChart.combine(preNormHistograms));
+  RowVector<GenericChart> preNormHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new SampleHistogramMapper(preNormLabels), MatrixModule.ofJaggedArray(transposed.ToJaggedArray<double>()));
+  GenericChart quantilePreNorm = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2 Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(preNormHistograms));
   string[] afterNormLabels = ArrayModule.OfSeq<string>(normalizedData.ColumnKeys);
-  RowVector<GenericChart.GenericChart> afterNormHistograms = MatrixModule.Generic.mapiCols<double, GenericChart.GenericChart>(new NormalizedHistogramMapper(afterNormLabels), MatrixModule.ofJaggedArray(normalizedData.ToJaggedArray<double>()));
-  GenericChart.GenericChart quantileAfterNorm = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(TitleText: FSharpOption<string>.Some("log2 Abundance")).Invoke(GenericChart.combine(afterNormHistograms));
+  RowVector<GenericChart> afterNormHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new NormalizedHistogramMapper(afterNormLabels), MatrixModule.ofJaggedArray(normalizedData.ToJaggedArray<double>()));
+  GenericChart quantileAfterNorm = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2 Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(afterNormHistograms));
   Console.WriteLine("Perform Testing");
-  Tuple<double[][], double[][]> testValues = ArrayModule.Unzip<double[], double[]>(ArrayModule.OfSeq<Tuple<double[], double[]>>(SeriesModule.Map<string, ObjectSeries<string>, Tuple<double[], double[]>>(new SampleTestingMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows).Values));
+  Tuple<double[][], double[][]> testValues = ArrayModule.Unzip<double[], double[]>(ArrayModule.OfSeq<Tuple<double[], double[]>>(Series.Map<string, ObjectSeries<string>, Tuple<double[], double[]>>(new SampleTestingMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows).Values));
   double[][] controlValues = testValues.Item2;
   double[][] baitValues = testValues.Item1;
   string[] rowKeys = SeqModule.ToArray<string>(normalizedData.RowKeys);
@@ -382,12 +382,12 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   Console.WriteLine("Compute Summary Statistics");
   // Missing counts use the data before imputation, because imputation fills every NaN. Zero and
   // negative intensities count as missing here, since they were turned into NaN on load.
-  Series<string, int> missingIBait = SeriesModule.Map<string, ObjectSeries<string>, int>(new BaitNaNCounter(allColsOfIBait), dataForAnalysis_1.Columns[allColsOfIBait].Rows);
-  Series<string, int> missingIControl = SeriesModule.Map<string, ObjectSeries<string>, int>(new ControlNaNCounter(allColsOfIControl), dataForAnalysis_1.Columns[allColsOfIControl].Rows);
-  Series<string, double> log2FoldChange = SeriesModule.Map<string, ObjectSeries<string>, double>(new BaitControlMeanMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
-  Series<string, double> maxMeanAbundance = SeriesModule.Map<string, ObjectSeries<string>, double>(new BaitControlStdMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
-  Series<string, double> meanAbundanceBait = SeriesModule.Map<string, ObjectSeries<string>, double>(new BaitMeanMapper(allColsOfIBait), normalizedData.Rows);
-  Series<string, double> meanAbundanceControl = SeriesModule.Map<string, ObjectSeries<string>, double>(new ControlMeanMapper(allColsOfIControl), normalizedData.Rows);
+  Series<string, int> missingIBait = Series.Map<string, ObjectSeries<string>, int>(new BaitNaNCounter(allColsOfIBait), dataForAnalysis_1.Columns[allColsOfIBait].Rows);
+  Series<string, int> missingIControl = Series.Map<string, ObjectSeries<string>, int>(new ControlNaNCounter(allColsOfIControl), dataForAnalysis_1.Columns[allColsOfIControl].Rows);
+  Series<string, double> log2FoldChange = Series.Map<string, ObjectSeries<string>, double>(new BaitControlMeanMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
+  Series<string, double> maxMeanAbundance = Series.Map<string, ObjectSeries<string>, double>(new BaitControlStdMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
+  Series<string, double> meanAbundanceBait = Series.Map<string, ObjectSeries<string>, double>(new BaitMeanMapper(allColsOfIBait), normalizedData.Rows);
+  Series<string, double> meanAbundanceControl = Series.Map<string, ObjectSeries<string>, double>(new ControlMeanMapper(allColsOfIControl), normalizedData.Rows);
   // Transposed so that the column-wise stdDev gives one value per protein.
   Series<string, double> bioitSD = Deedle.Stats.stdDev<string, string>(FrameModule.Transpose<string, string>(normalizedData.Columns[allColsOfIBait]));
   Series<string, double> mobitSD = Deedle.Stats.stdDev<string, string>(FrameModule.Transpose<string, string>(normalizedData.Columns[allColsOfIControl]));
@@ -398,7 +398,7 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   Series<string, bool> candidates = new Series<string, bool>(allSamItems.Select(x => x.ID), allSamItems.Select(x => x.QValue < fdr));
   // AddColumn aligns on the row key, so the proteins must use the same keys as normalizedData.
   Frame<string, string> shortResult = FrameModule.AddColumn<string, string, bool>("IsCandidate", candidates, FrameModule.AddColumn<string, string, int>("missingValuesControl", missingIControl, FrameModule.AddColumn<string, string, int>("missingValuesCondition", missingIBait, FrameModule.AddColumn<string, string, double>("qValue", qValues, FrameModule.AddColumn<string, string, double>("StDevR", bioitSD, FrameModule.AddColumn<string, string, double>("MeanAbundance", maxMeanAbundance, FrameModule.AddColumn<string, string, double>("MeanR", log2FoldChange, normalizedData)))))));
-  Frame<string, string> plotData = FrameModule.AddColumn<string, string, string>("ProtName", SeriesModule.Map<string, ObjectSeries<string>, string>(ProteinNameMerger.Instance, allDataForAnalysis.Rows), shortResult);
+  Frame<string, string> plotData = FrameModule.AddColumn<string, string, string>("ProtName", Series.Map<string, ObjectSeries<string>, string>(ProteinNameMerger.Instance, allDataForAnalysis.Rows), shortResult);
   Frame<string, string> complete = FrameModule.AddColumn<string, string, bool>("IsSignificant", candidates, FrameModule.AddColumn<string, string, int>("MissingValues_Control", missingIControl, FrameModule.AddColumn<string, string, int>("MissingValues_Bait", missingIBait, FrameModule.AddColumn<string, string, double>("qValue", qValues, FrameModule.AddColumn<string, string, double>("StDev_Control", mobitSD, FrameModule.AddColumn<string, string, double>("MeanLog2Abundance_Control", meanAbundanceControl, FrameModule.AddColumn<string, string, double>("StDev_Bait", bioitSD, FrameModule.AddColumn<string, string, double>("MeanLog2Abundance_Bait", meanAbundanceBait, FrameModule.AddColumn<string, string, double>("MaxMeanLog2Abundance", maxMeanAbundance, FrameModule.AddColumn<string, string, double>("log2FC_Bait_Minus_Control", log2FoldChange, normalizedData))))))))));
   FSharpList<string> annotationColumns = FSharpList<string>.Cons("Synonym", FSharpList<string>.Cons("MapMan", FSharpList<string>.Cons("MapManDescription", FSharpList<string>.Cons("GO", FSharpList<string>.Cons("GODescription", FSharpList<string>.Cons("Localization", FSharpList<string>.Cons("Synonym_Phytozome_61", FSharpList<string>.Cons("GeneName_Phytozome_61", FSharpList<string>.Cons("Description_Phytozome_61", FSharpList<string>.Empty)))))))));
   Frame<string, string> annotation = allDataForAnalysis.Columns[annotationColumns];
@@ -407,32 +407,32 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   string folderOutput = Path.Combine(new string[] { runID, baitGroup });
   // CreateDirectory also succeeds when the folder already exists.
   DirectoryInfo outputFolder = Directory.CreateDirectory(folderOutput);
-  GenericChart.GenericChart beforePlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(before);
-  Chart.SaveHtml(folderOutput + "/1_Norm_PreNormGlobalAbundanceChart.html", null).Invoke(beforePlot);
-  GenericChart.GenericChart correctionGCplot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(correctionGC);
-  Chart.SaveHtml(folderOutput + "/2_Norm_CorrectionfactorChart.html", null).Invoke(correctionGCplot);
-  GenericChart.GenericChart afterPlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(after);
-  Chart.SaveHtml(folderOutput + "/3_Norm_AfterNormGlobalAbundanceChart.html", null).Invoke(afterPlot);
-  GenericChart.GenericChart combinedPrePlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(combinedPre);
-  Chart.SaveHtml(folderOutput + "/4_Imputation_preImpChart.html", null).Invoke(combinedPrePlot);
-  GenericChart.GenericChart combinedAfterPlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(combinedAfter);
-  Chart.SaveHtml(folderOutput + "/5_Imputation_afterImpChart.html", null).Invoke(combinedAfterPlot);
-  GenericChart.GenericChart quantilePreNormPlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(quantilePreNorm);
-  Chart.SaveHtml(folderOutput + "/6_QuantilNorm_PreNormChart.html", null).Invoke(quantilePreNormPlot);
-  GenericChart.GenericChart quantileAfterNormPlot = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(quantileAfterNorm);
-  Chart.SaveHtml(folderOutput + "/7_QuantilNorm_AfterNormChart.html", null).Invoke(quantileAfterNormPlot);
-  GenericChart.GenericChart sam = App.SamPlotting.createSAMChart(SAMresult);
-  GenericChart.GenericChart chart = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(sam);
-  Chart.SaveHtml(folderOutput + "/8_Testing_SAM.html", null).Invoke(chart);
-  GenericChart.GenericChart histogram = App.Plotting.plotHisto(plotData);
-  GenericChart.GenericChart chart_1 = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(histogram);
-  Chart.SaveHtml(folderOutput + "/9_Testing_DifferencesHistogram.html", null).Invoke(chart_1);
-  GenericChart.GenericChart maPlot = App.Plotting.plotMA(FSharpList<string>.Empty, plotData);
-  GenericChart.GenericChart chart_2 = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(maPlot);
-  Chart.SaveHtml(folderOutput + "/10_Testing_MAPlot.html", null).Invoke(chart_2);
-  GenericChart.GenericChart volcanoPlot = App.Plotting.plotVulcano<string>(FSharpList<string>.Empty, plotData);
-  GenericChart.GenericChart chart_3 = Chart.WithTemplate(ChartTemplates.lightMirrored).Invoke(volcanoPlot);
-  Chart.SaveHtml(folderOutput + "/11_Testing_VulcanoPlot.html", null).Invoke(chart_3);
+  GenericChart beforePlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(before);
+  Chart.saveHtml(folderOutput + "/1_Norm_PreNormGlobalAbundanceChart.html", null).Invoke(beforePlot);
+  GenericChart correctionGCplot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(correctionGC);
+  Chart.saveHtml(folderOutput + "/2_Norm_CorrectionfactorChart.html", null).Invoke(correctionGCplot);
+  GenericChart afterPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(after);
+  Chart.saveHtml(folderOutput + "/3_Norm_AfterNormGlobalAbundanceChart.html", null).Invoke(afterPlot);
+  GenericChart combinedPrePlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(combinedPre);
+  Chart.saveHtml(folderOutput + "/4_Imputation_preImpChart.html", null).Invoke(combinedPrePlot);
+  GenericChart combinedAfterPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(combinedAfter);
+  Chart.saveHtml(folderOutput + "/5_Imputation_afterImpChart.html", null).Invoke(combinedAfterPlot);
+  GenericChart quantilePreNormPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(quantilePreNorm);
+  Chart.saveHtml(folderOutput + "/6_QuantilNorm_PreNormChart.html", null).Invoke(quantilePreNormPlot);
+  GenericChart quantileAfterNormPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(quantileAfterNorm);
+  Chart.saveHtml(folderOutput + "/7_QuantilNorm_AfterNormChart.html", null).Invoke(quantileAfterNormPlot);
+  GenericChart sam = App.SamPlotting.createSAMChart(SAMresult);
+  GenericChart chart = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(sam);
+  Chart.saveHtml(folderOutput + "/8_Testing_SAM.html", null).Invoke(chart);
+  GenericChart histogram = App.Plotting.plotHisto(plotData);
+  GenericChart chart_1 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(histogram);
+  Chart.saveHtml(folderOutput + "/9_Testing_DifferencesHistogram.html", null).Invoke(chart_1);
+  GenericChart maPlot = App.Plotting.plotMA(FSharpList<string>.Empty, plotData);
+  GenericChart chart_2 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(maPlot);
+  Chart.saveHtml(folderOutput + "/10_Testing_MAPlot.html", null).Invoke(chart_2);
+  GenericChart volcanoPlot = App.Plotting.plotVulcano<string>(FSharpList<string>.Empty, plotData);
+  GenericChart chart_3 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(volcanoPlot);
+  Chart.saveHtml(folderOutput + "/11_Testing_VulcanoPlot.html", null).Invoke(chart_3);
   // Row keys are written as the first column under the header "Protein".
   completeAnnotated.SaveCsv(folderOutput + "/Analysis_complete.tsv", true, new string[] { "Protein" }, '\t', null);
   // The raw command-line arguments are written one per line, and an existing file is overwritten.
@@ -458,6 +458,8 @@ private static FSharpExpr<WorkflowArgs> ArgumentFlag(string caseName) {
   return FSharpExpr.Cast<WorkflowArgs>(FSharpExpr.NewUnionCase(caseInfo, FSharpList<FSharpExpr>.Empty));
 }
 public static int Main(string[] args) {
+  // The start-up banner prints from StartupBanner's type initializer, run here once.
+  System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Startup.StartupBanner).TypeHandle);
   ArgumentParser<WorkflowArgs> parser = new ArgumentParser<WorkflowArgs>(FSharpOption<string>.Some("annotateChlamy.fsx"), null, null, null, null);
   PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string[], Unit>>(Console.Out, new PrintfFormat<FSharpFunc<string[], Unit>, TextWriter, Unit, Unit, string[]>("%A")).Invoke(args);
   ParseResults<WorkflowArgs> results = parser.ParseCommandLine(FSharpOption<string[]>.Some(args), null, null, null);
@@ -722,14 +724,14 @@ public static int Main(string[] args) {
     }
   }
 
-  internal sealed class ColumnHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart.GenericChart> {
+  internal sealed class ColumnHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart> {
     public string[] Labels;
     internal ColumnHistogramMapper(string[] labels) {
       this.Labels = labels;
     }
-    public override GenericChart.GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart.GenericChart histogram = Chart2D.Chart.Histogram<double, IConvertible, IConvertible>(X: FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c));
-      return Chart.WithTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
+    public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
 
@@ -742,36 +744,36 @@ public static int Main(string[] args) {
     internal static readonly Log2AbundanceMapper Instance = new Log2AbundanceMapper();
   }
 
-  internal sealed class RawHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart.GenericChart> {
+  internal sealed class RawHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart> {
     public string[] Labels;
     internal RawHistogramMapper(string[] labels) {
       this.Labels = labels;
     }
-    public override GenericChart.GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart.GenericChart histogram = Chart2D.Chart.Histogram<double, IConvertible, IConvertible>(X: FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c));
-      return Chart.WithTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
+    public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
 
-  internal sealed class SampleHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart.GenericChart> {
+  internal sealed class SampleHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart> {
     public string[] Labels;
     internal SampleHistogramMapper(string[] labels) {
       this.Labels = labels;
     }
-    public override GenericChart.GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart.GenericChart histogram = Chart2D.Chart.Histogram<double, IConvertible, IConvertible>(X: FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c));
-      return Chart.WithTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
+    public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
 
-  internal sealed class NormalizedHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart.GenericChart> {
+  internal sealed class NormalizedHistogramMapper : OptimizedClosures.FSharpFunc<int, FSharp.Stats.Vector<double>, GenericChart> {
     public string[] Labels;
     internal NormalizedHistogramMapper(string[] labels) {
       this.Labels = labels;
     }
-    public override GenericChart.GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart.GenericChart histogram = Chart2D.Chart.Histogram<double, IConvertible, IConvertible>(X: FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c));
-      return Chart.WithTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
+    public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
 
@@ -871,6 +873,14 @@ public static int Main(string[] args) {
       this.allColsOfIBait = allColsOfIBait;
       this.allColsOfIControl = allColsOfIControl;
     }
+    /// <summary>
+    /// The log2 fold change: the mean of the bait columns minus the mean of the control columns.
+    /// </summary>
+    public override double Invoke(string k, ObjectSeries<string> s) {
+      double baitMean = ComputeMeanOfSequence(SeqModule.Map<string, double>(new SeriesValueGetter1(s), allColsOfIBait).GetEnumerator(), 0, 0.0);
+      double controlMean = ComputeAverageOfSequence(SeqModule.Map<string, double>(new SeriesValueGetter2(s), allColsOfIControl).GetEnumerator(), 0, 0.0);
+      return baitMean - controlMean;
+    }
   }
 
   internal sealed class SeriesValueGetter3 : FSharpFunc<string, double> {
@@ -900,6 +910,14 @@ public static int Main(string[] args) {
       this.allColsOfIBait = allColsOfIBait;
       this.allColsOfIControl = allColsOfIControl;
     }
+    /// <summary>
+    /// The larger of the bait mean and the control mean.
+    /// </summary>
+    public override double Invoke(string k, ObjectSeries<string> s) {
+      double baitMean = ComputeMeanOfValues(SeqModule.Map<string, double>(new SeriesValueGetter3(s), allColsOfIBait).GetEnumerator(), 0, 0.0);
+      double controlMean = ComputeAverageOfValues(SeqModule.Map<string, double>(new SeriesValueGetter4(s), allColsOfIControl).GetEnumerator(), 0, 0.0);
+      return Math.Max(baitMean, controlMean);
+    }
   }
 
   internal sealed class SeriesValueGetter5 : FSharpFunc<string, double> {
@@ -917,6 +935,9 @@ public static int Main(string[] args) {
     internal BaitMeanMapper(string[] allColsOfIBait) {
       this.allColsOfIBait = allColsOfIBait;
     }
+    public override double Invoke(string k, ObjectSeries<string> s) {
+      return ComputeMeanOfItems(SeqModule.Map<string, double>(new SeriesValueGetter5(s), allColsOfIBait).GetEnumerator(), 0, 0.0);
+    }
   }
 
   internal sealed class SeriesValueGetter6 : FSharpFunc<string, double> {
@@ -933,6 +954,9 @@ public static int Main(string[] args) {
     public string[] allColsOfIControl;
     internal ControlMeanMapper(string[] allColsOfIControl) {
       this.allColsOfIControl = allColsOfIControl;
+    }
+    public override double Invoke(string k, ObjectSeries<string> s) {
+      return ComputeAverageOfItems(SeqModule.Map<string, double>(new SeriesValueGetter6(s), allColsOfIControl).GetEnumerator(), 0, 0.0);
     }
   }
 
@@ -999,6 +1023,24 @@ public static int Main(string[] args) {
       return tuple.Item2;
     }
     internal static readonly TupleItem2Selector Instance = new TupleItem2Selector();
+  }
+
+  /// <summary>
+  /// A sample group of the ARC: its name and its final sample nodes.
+  /// </summary>
+  [Serializable]
+  [CompilationMapping(SourceConstructFlags.RecordType)]
+  internal sealed class BaitGroupSamples<a, b> {
+    internal readonly a baitGroup;
+    internal readonly b qNodes;
+    internal BaitGroupSamples(a baitGroup, b qNodes) {
+      this.baitGroup = baitGroup;
+      this.qNodes = qNodes;
+    }
+    [CompilationMapping(SourceConstructFlags.Field, 0)]
+    public a BaitGroup => baitGroup;
+    [CompilationMapping(SourceConstructFlags.Field, 1)]
+    public b QNodes => qNodes;
   }
 
   internal sealed class NotControlGroupFilter : FSharpFunc<BaitGroupSamples<string, QNode[]>, bool> {

@@ -71,6 +71,22 @@ namespace App
         
         
         public static class Mapping{
+            /// <summary>
+            /// The mapping table indexed by its identifier column, every cell read as text, so an
+            /// empty cell stays an empty string.
+            /// </summary>
+            public static Frame<string, string> readMapping(string path, string separator, string identifierColumn) {
+                var table = Data.getDataFrame(separator, path);
+                var idIndex = Data.getColIndex(table, identifierColumn);
+                var body = table.Skip(1).Where(x => !x.All(string.IsNullOrEmpty)).ToArray();
+                var ids = body.Select(x => x[idIndex]).ToArray();
+                var columns = new FrameBuilder.Columns<string, string>();
+                for (int i = 0; i < table[0].Length; i++) {
+                    var col = i;
+                    if (col != idIndex) { columns.Add(table[0][col], new Series<string, string>(ids, body.Select(x => col < x.Length ? x[col] : "").ToArray())); }
+                }
+                return columns.Frame;
+            }
             public static string[][] getAnnotationsFromIdentifier(Frame<string, string> frame, string[] annotationHeader, string multipleIdentifierSeparator, string multipleAnnotationSeparator, FSharpFunc<string, string> truncateID, string identifier) {
                  // One cell may hold several ids, e.g. "P1;P2" with separator ";" gives ["P1",
                  // "P2"].

@@ -926,6 +926,21 @@ namespace App
         }
 
         /// <summary>
+        /// Each NaN of values is drawn around lowMean where it holds a value, else around the mean
+        /// of the non-NaN values, with the spread meanToCv(centre) * centre.
+        /// </summary>
+        internal static IEnumerable<double> ImputeSeries(FSharpFunc<double, FSharpFunc<double, double>> sampleFunction, FSharpFunc<double, double> meanToCv, FSharpOption<double> lowMean, IEnumerable<double> values)
+        {
+          double mean = ComputeMeanTwo(SeqModule.Filter<double>(NotNaNPredicate.Instance, values).GetEnumerator(), 0, 0.0);
+          FSharpFunc<double, double> replacer;
+          if (lowMean != null)
+            replacer = new NaNLowMeanReplacer(sampleFunction, lowMean.Value, meanToCv.Invoke(lowMean.Value) * lowMean.Value);
+          else
+            replacer = new NaNSampleReplacer(sampleFunction, mean, meanToCv.Invoke(mean) * mean);
+          return SeqModule.ToArray<double>(SeqModule.Map<double, double>(replacer, values));
+        }
+
+        /// <summary>
         /// <para>Imputes missing values (NaN) in a series by picking random values around the series' mean as defined by truncated normal distribution.</para>
         /// <para>This works well with exactly normal distribued data, such as simulated peptide data.</para>
         /// </summary>
@@ -940,7 +955,7 @@ namespace App
           // One (mean, CV) pair per column of grouped, both computed with minCountsForVarEst.
           // Pairs with NaN in either item are dropped and the rest sorted by mean. Since log2
           // keeps the order, every array derived below stays sorted by mean.
-          Tuple<double, double>[] meanToCv = ArrayModule.SortBy<Tuple<double, double>, double>(FirstItemSelector.Instance, ArrayModule.Filter<Tuple<double, double>>(NonNaNPairFilter.Instance, ArrayModule.OfSeq<Tuple<double, double>>(SeriesModule.Map<string, Series<Tuple<string, string>, double>, Tuple<double, double>>(new GeneStatsMapper(minCountsForVarEst), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped)).Values)));
+          Tuple<double, double>[] meanToCv = ArrayModule.SortBy<Tuple<double, double>, double>(FirstItemSelector.Instance, ArrayModule.Filter<Tuple<double, double>>(NonNaNPairFilter.Instance, ArrayModule.OfSeq<Tuple<double, double>>(Series.Map<string, Series<Tuple<string, string>, double>, Tuple<double, double>>(new GeneStatsMapper(minCountsForVarEst), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped)).Values)));
           Tuple<double, double>[] log2MeanToCv = new Tuple<double, double>[meanToCv.Length];
           for (int index = 0; index < log2MeanToCv.Length; ++index)
             log2MeanToCv[index] = new Tuple<double, double>(Math.Log(meanToCv[index].Item1, 2.0), meanToCv[index].Item2);
@@ -966,9 +981,9 @@ namespace App
           for (int index = 0; index < cvValues.Length; ++index)
             cvValues[index] = filtered[index].Item2;
 
-          GenericChart.GenericChart empiricalChart = Chart.WithTraceInfo(FSharpOption<string>.Some("mean to CV empirical")).Invoke(GenericChart.combine(new GenericChart.GenericChart[] { Chart2D.Chart.PointDensity<double, double>(log2Means, cvValues) }));
-          GenericChart.GenericChart fittedChart = Chart.WithTraceInfo(FSharpOption<string>.Some("mean Vs. CV fitted")).Invoke(Chart2D.Chart.Spline<double, double, IConvertible>(fitted));
-          GenericChart.GenericChart meanToCvChart = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("CV")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(mean Abundance)")).Invoke(GenericChart.combine(new GenericChart.GenericChart[] { empiricalChart, fittedChart })));
+          GenericChart empiricalChart = Chart.withTraceInfo(FSharpOption<string>.Some("mean to CV empirical"), null, null, null, null, null).Invoke(Chart.combine(new GenericChart[] { Plotly.NET.Chart2D_Splom.Chart.PointDensity<double, double>(log2Means, cvValues, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null) }));
+          GenericChart fittedChart = Chart.withTraceInfo(FSharpOption<string>.Some("mean Vs. CV fitted"), null, null, null, null, null).Invoke(Plotly.NET.Chart2D_Scatter.Chart.Spline<double, double, IConvertible>(fitted, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
+          GenericChart meanToCvChart = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("CV"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(mean Abundance)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(new GenericChart[] { empiricalChart, fittedChart })));
 
           // Shared reference that ImputeSequenceFunction reads each time it runs. It holds None
           // when no quantile was given, and the mean at the chosen quantile otherwise.
@@ -979,7 +994,7 @@ namespace App
           for (int index = 0; index < means.Length; ++index)
             means[index] = Math.Pow(2.0, filtered[index].Item1);
 
-          GenericChart.GenericChart quantileChart;
+          GenericChart quantileChart;
           if (quantileForLowMean == null)
           {
             lowMean.contents = null;
@@ -1001,8 +1016,8 @@ namespace App
               double abundance = q < 0.0 || q > 1.0 || data.Length == 0 ? double.NaN : LowerQuantileOrMin(q, data, h, a, null);
               quantileToAbundance[index] = new Tuple<double, double>(q, abundance);
             }
-            GenericChart.GenericChart pointChart = Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(Chart2D.Chart.Point<double, double, IConvertible>(quantileToAbundance));
-            quantileChart = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(GenericChart.combine(new GenericChart.GenericChart[] { pointChart })));
+            GenericChart pointChart = Chart.withTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance"), null, null, null, null, null).Invoke(Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(quantileToAbundance, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
+            quantileChart = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(new GenericChart[] { pointChart })));
           }
           else
           {
@@ -1027,15 +1042,15 @@ namespace App
               double abundance = q < 0.0 || q > 1.0 || values.Length == 0 ? double.NaN : LowerQuantileOrMinAlt(q, values, position, rank, null);
               quantileToAbundance[index] = new Tuple<double, double>(q, abundance);
             }
-            GenericChart.GenericChart pointChart = Chart.WithTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance")).Invoke(Chart2D.Chart.Point<double, double, IConvertible>(quantileToAbundance));
-            GenericChart.GenericChart selectedChart = Chart.WithTraceInfo(FSharpOption<string>.Some("selected quantile")).Invoke(Chart2D.Chart.Point<double, double, IConvertible>(new double[] { quantile }, new double[] { lowMeanValue }));
-            quantileChart = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles")).Invoke(GenericChart.combine(new GenericChart.GenericChart[] { pointChart, selectedChart })));
+            GenericChart pointChart = Chart.withTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance"), null, null, null, null, null).Invoke(Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(quantileToAbundance, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
+            GenericChart selectedChart = Chart.withTraceInfo(FSharpOption<string>.Some("selected quantile"), null, null, null, null, null).Invoke(Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(new double[] { quantile }, new double[] { lowMeanValue }, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
+            quantileChart = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Quantiles"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(new GenericChart[] { pointChart, selectedChart })));
           }
 
           // One imputing function shared by all column groups. Each mean is mapped to a CV through
           // log2 and the learned fit.
           FSharpFunc<IEnumerable<double>, IEnumerable<double>> sampleSeries = new ImputeSequenceFunction(sampleFunction, log2MeanToCvFit, lowMean);
-          Series<string, Series<Tuple<string, string>, double>> columns = SeriesModule.Map<string, Series<Tuple<string, string>, double>, Series<Tuple<string, string>, double>>(IdentitySeriesSelector.Instance, FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
+          Series<string, Series<Tuple<string, string>, double>> columns = Series.Map<string, Series<Tuple<string, string>, double>, Series<Tuple<string, string>, double>>(IdentitySeriesSelector.Instance, FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
           return MetaXa.MetaXaCore.Map.mapColWiseGroupedByFactorLevels(sampleSeries, Deedle.FrameUtils.fromColumns<Tuple<string, string>, string, Series<Tuple<string, string>, double>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, columns));
         }
 
@@ -1045,6 +1060,15 @@ namespace App
           public int MinCount;
 
           internal MeanEstimatorFunction(int minCount) => this.MinCount = minCount;
+
+          /// <summary>
+          /// The mean of the non-NaN values, or NaN when fewer than MinCount are there.
+          /// </summary>
+          public override double Invoke(Series<TKey, double> s)
+          {
+            double[] values = ArrayModule.Filter<double>(NotNaNPredicate.Instance, ArrayModule.OfSeq<double>(s.Values));
+            return values.Length >= this.MinCount ? ComputeMeanOne(((IEnumerable<double>) values).GetEnumerator(), 0, 0.0) : double.NaN;
+          }
         }
 
         [Serializable]
@@ -1053,6 +1077,16 @@ namespace App
           public int MinCount;
 
           internal CvEstimatorFunction(int minCount) => this.MinCount = minCount;
+
+          /// <summary>
+          /// The coefficient of variation of the non-NaN values, or NaN when fewer than MinCount
+          /// are there.
+          /// </summary>
+          public override double Invoke(Series<TKey, double> s)
+          {
+            double[] values = ArrayModule.Filter<double>(NotNaNPredicate.Instance, ArrayModule.OfSeq<double>(s.Values));
+            return values.Length >= this.MinCount ? ComputeCoefficientOfVariation(((IEnumerable<double>) values).GetEnumerator(), 0, 0.0, 0.0) : double.NaN;
+          }
         }
 
         [Serializable]
@@ -1233,7 +1267,7 @@ namespace App
           /// Values other than NaN pass through unchanged, and each NaN gets its own draw around
           /// mean with spread standardDev.
           /// </summary>
-          public override sealed double Invoke(double x) => !double.NaN.Equals(x) ? x : DrawNonNegativeSample(this.sampleF, this.mean, this.standardDev);
+          public override sealed double Invoke(double x) => !double.NaN.Equals(x) ? x : SampleNonNegative(this.sampleF, this.mean, this.standardDev, null);
         }
 
         [Serializable]
@@ -1256,7 +1290,7 @@ namespace App
           /// Same as NaNSampleReplacer, but draws are centred on lowMean instead of the feature's
           /// own mean.
           /// </summary>
-          public override sealed double Invoke(double x) => !double.NaN.Equals(x) ? x : DrawNonNegativeSample(this.sampleF, this.lowMean, this.standardDev);
+          public override sealed double Invoke(double x) => !double.NaN.Equals(x) ? x : SampleNonNegative(this.sampleF, this.lowMean, this.standardDev, null);
         }
 
         [Serializable]
@@ -1338,6 +1372,8 @@ namespace App
           internal IdentitySeriesSelector()
           {
           }
+
+          public override Series<Tuple<string, string>, double> Invoke(string columnKey, Series<Tuple<string, string>, double> s) => s;
 
           internal static readonly IdentitySeriesSelector Instance = new IdentitySeriesSelector();
         }
@@ -1448,32 +1484,32 @@ namespace App
         /// </summary>
         /// <param name="data">The frame to normalize; each column is a feature, each row a sample.</param>
         /// <returns>The normalized frame and charts of the initial medians, the correction factors and the corrected medians per sample.</returns>
-        public static Tuple<Frame<string, string>, GenericChart.GenericChart, GenericChart.GenericChart, GenericChart.GenericChart> medianOfRatiosWide(Frame<string, string> data)
+        public static Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> medianOfRatiosWide(Frame<string, string> data)
         {
           // Ratios use only columns without missing values, since DropSparseColumns removes any
           // column that has one. Each remaining column is divided by its own median.
-          Series<string, Series<string, double>> ratioColumns = SeriesModule.Map<string, Series<string, double>, Series<string, double>>(MedianRatioCalculator.Instance, FrameModule.GetColumns<string, string, double>(FrameModule.DropSparseColumns<string, string>(data)));
+          Series<string, Series<string, double>> ratioColumns = Series.Map<string, Series<string, double>, Series<string, double>>(MedianRatioCalculator.Instance, FrameModule.GetColumns<string, string, double>(FrameModule.DropSparseColumns<string, string>(data)));
           Frame<string, string> frame = Deedle.FrameUtils.fromColumns<string, string, Series<string, double>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, ratioColumns);
           // Transposed so the median runs over each sample's ratios, and that median is the
           // sample's correction factor. Ratios 0.8, 1.0 and 1.5 give a factor of 1.0.
           Series<string, double> correctionFactorPerSample = Deedle.Stats.median<string, string>(FrameModule.Transpose<string, string>(frame));
           // Every column of data, including the sparse ones left out of the ratios, is divided by
           // the factors, matched by sample key.
-          Series<string, Series<string, double>> correctedColumns = SeriesModule.Map<string, Series<string, double>, Series<string, double>>(new CorrectionFactorDivider(correctionFactorPerSample), FrameModule.GetColumns<string, string, double>(data));
+          Series<string, Series<string, double>> correctedColumns = Series.Map<string, Series<string, double>, Series<string, double>>(new CorrectionFactorDivider(correctionFactorPerSample), FrameModule.GetColumns<string, string, double>(data));
           Frame<string, string> normalizedTarget = Deedle.FrameUtils.fromColumns<string, string, Series<string, double>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, correctedColumns);
 
           // Per-sample median of the input, using only features with no missing value.
-          GenericChart.GenericChart chart1 = Chart2D.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(SeriesModule.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(data)))));
-          GenericChart.GenericChart initialMedians = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of Initial Abundances")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId")).Invoke(chart1));
+          GenericChart chart1 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(data)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart initialMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of Initial Abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart1));
 
-          GenericChart.GenericChart chart2 = Chart2D.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(SeriesModule.GetObservations<string, double>(correctionFactorPerSample));
-          GenericChart.GenericChart correctionFactors = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor.")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId")).Invoke(chart2));
+          GenericChart chart2 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(correctionFactorPerSample), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart correctionFactors = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor."), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart2));
 
           // The same medians after correction.
-          GenericChart.GenericChart chart3 = Chart2D.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(SeriesModule.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(normalizedTarget)))));
-          GenericChart.GenericChart correctedMedians = Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of corrected abundances")).Invoke(Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId")).Invoke(chart3));
+          GenericChart chart3 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(normalizedTarget)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart correctedMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of corrected abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart3));
 
-          return new Tuple<Frame<string, string>, GenericChart.GenericChart, GenericChart.GenericChart, GenericChart.GenericChart>(normalizedTarget, initialMedians, correctionFactors, correctedMedians);
+          return new Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart>(normalizedTarget, initialMedians, correctionFactors, correctedMedians);
         }
 
         [Serializable]
@@ -1515,7 +1551,7 @@ namespace App
             }
             else
               median = double.NaN;
-            return SeriesModule.Map<string, double, double>(new GeometricMeanNormalizer(median), s);
+            return Series.Map<string, double, double>(new GeometricMeanNormalizer(median), s);
           }
 
           internal static readonly MedianRatioCalculator Instance = new MedianRatioCalculator();

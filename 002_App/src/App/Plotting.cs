@@ -19,7 +19,7 @@ namespace App
         /// in highlightList. Later traces are drawn over earlier ones, so candidate and highlighted
         /// points sit on top of the full scatter.
         /// </summary>
-        public static GenericChart.GenericChart plotMA(FSharpList<string> highlightList, Frame<string, string> f)
+        public static GenericChart plotMA(FSharpList<string> highlightList, Frame<string, string> f)
         {
             // retrieve data
             var tmp = f.Rows.Values.Select(RowToStatMapper);
@@ -27,20 +27,17 @@ namespace App
             // every row would be remapped for each trace.
             var values = tmp.ToArray();
             // all
-            var chart8 = Chart2D.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), MultiText: FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)));
+            var chart8 = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
-            var chart10 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidatesNoStabw")).Invoke(
-                Chart2D.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanAbundance), values.Where(x => x.IsCandidate).Select(x => x.MeanR), FSharpOption<string>.Some("points"),
-                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName))));
+            var chart10 = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
+                Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanAbundance), values.Where(x => x.IsCandidate).Select(x => x.MeanR), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
             // filter highlight
-            var chart11 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidates Reci")).Invoke(
-                Chart2D.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanAbundance), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), FSharpOption<string>.Some("points"),
-                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)),
-                    TextPosition: FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight)));
+            var chart11 = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
+                Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanAbundance), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)), FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight), null, null, null, null, null, null, null, null, null, null, null, null, null, null));
 
-            var l = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)")).Invoke(
-                Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(
-                    GenericChart.combine(new[] { chart8, chart10, chart11 })));
+            var l = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                    Chart.combine(new[] { chart8, chart10, chart11 })));
 
             return l;
         }
@@ -49,39 +46,27 @@ namespace App
         /// -log10(qValue). A q of 0 gives +Infinity, which is capped at 4 so the point still plots;
         /// q = 0.001 gives 3. A NaN q stays NaN.
         /// </summary>
-        public static GenericChart.GenericChart plotVulcano<a>(FSharpList<string> highlightList, Frame<a, string> f)
+        public static GenericChart plotVulcano<a>(FSharpList<string> highlightList, Frame<a, string> f)
         {
             // retrieve data
             var tmp = f.Rows.Values.Select(RowToStatWithQMapper);
             // Materialised once for the same reason as in plotMA.
             var values = tmp.ToArray();
             // all
-            var chart12 = Chart2D.Chart.Point<double, double, string>(values.Select(x => x.MeanR),
-                    values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
-                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName))
-                    );
+            var chart12 = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanR), values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
-            var chart13 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidatesNoStabw")).Invoke(
-                Chart2D.Chart.Point<double, double, string>(
-                values.Where(x => x.IsCandidate).Select(x => x.MeanR),
-                    values.Where(x => x.IsCandidate).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
-                    FSharpOption<string>.Some("points"),
-                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName))));
+            var chart13 = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
+                Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanR), values.Where(x => x.IsCandidate).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
             // filter highlight
-            var chart15 = Chart.WithTraceInfo(FSharpOption<string>.Some("candidates Reci")).Invoke(
-                Chart2D.Chart.Point<double, double, string>(
-                values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR),
-                    values.Where(x => highlightList.Contains(x.ProtName)).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x),
-                    FSharpOption<string>.Some("points"),
-                    MultiText: FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)),
-                    TextPosition: FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight)));
+            var chart15 = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
+                Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)), FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight), null, null, null, null, null, null, null, null, null, null, null, null, null, null));
 
-            var l = Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)")).Invoke(
-                Chart.WithYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(
-                    GenericChart.combine(new[] { chart12, chart13, chart15 })));
+            var l = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+                    Chart.combine(new[] { chart12, chart13, chart15 })));
             return l;
         }
-        public static GenericChart.GenericChart plotHisto(Frame<string, string> f)
+        public static GenericChart plotHisto(Frame<string, string> f)
         {
             // retrieve data
             var tmp = f.Rows.Values.Select(RowToStatNoNameMapper);
@@ -93,8 +78,76 @@ namespace App
             var freq = FSharp.Stats.Distributions.Frequency.create(FSharp.Stats.Distributions.Bandwidth.nrd0(frequencies), frequencies);
             // The frequency result is an F# Map ordered by bin key, so the columns come out in
             // ascending ratio order.
-            var chart = Chart2D.Chart.Column<double, int, IConvertible, IConvertible, IConvertible>(MapModule.ToSeq(freq));
-            return Chart.WithXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)")).Invoke(chart);
+            var chart = Plotly.NET.Chart2D_Bar.Chart.Column<double, int, IConvertible, IConvertible, IConvertible>(MapModule.ToSeq(freq), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+            return Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart);
+        }
+
+        /// <summary>
+        /// One protein's summary as the charts read it.
+        /// </summary>
+        [Serializable]
+        [CompilationMapping(SourceConstructFlags.RecordType)]
+        internal sealed class ProteinStat<a, b, c, d, e>
+        {
+            internal readonly a isCandidate;
+            internal readonly b meanAbundance;
+            internal readonly c meanR;
+            internal readonly d protName;
+            internal readonly e stDevR;
+            internal ProteinStat(a isCandidate, b meanAbundance, c meanR, d protName, e stDevR)
+            {
+                this.isCandidate = isCandidate;
+                this.meanAbundance = meanAbundance;
+                this.meanR = meanR;
+                this.protName = protName;
+                this.stDevR = stDevR;
+            }
+            [CompilationMapping(SourceConstructFlags.Field, 0)]
+            public a IsCandidate => isCandidate;
+            [CompilationMapping(SourceConstructFlags.Field, 1)]
+            public b MeanAbundance => meanAbundance;
+            [CompilationMapping(SourceConstructFlags.Field, 2)]
+            public c MeanR => meanR;
+            [CompilationMapping(SourceConstructFlags.Field, 3)]
+            public d ProtName => protName;
+            [CompilationMapping(SourceConstructFlags.Field, 4)]
+            public e StDevR => stDevR;
+        }
+
+        /// <summary>
+        /// ProteinStat with the q-value, for the volcano plot.
+        /// </summary>
+        [Serializable]
+        [CompilationMapping(SourceConstructFlags.RecordType)]
+        internal sealed class ProteinStatWithQ<a, b, c, d, e, f>
+        {
+            internal readonly a isCandidate;
+            internal readonly b meanAbundance;
+            internal readonly c meanR;
+            internal readonly d protName;
+            internal readonly e qVal;
+            internal readonly f stDevR;
+            internal ProteinStatWithQ(a isCandidate, b meanAbundance, c meanR, d protName, e qVal, f stDevR)
+            {
+                this.isCandidate = isCandidate;
+                this.meanAbundance = meanAbundance;
+                this.meanR = meanR;
+                this.protName = protName;
+                this.qVal = qVal;
+                this.stDevR = stDevR;
+            }
+            [CompilationMapping(SourceConstructFlags.Field, 0)]
+            public a IsCandidate => isCandidate;
+            [CompilationMapping(SourceConstructFlags.Field, 1)]
+            public b MeanAbundance => meanAbundance;
+            [CompilationMapping(SourceConstructFlags.Field, 2)]
+            public c MeanR => meanR;
+            [CompilationMapping(SourceConstructFlags.Field, 3)]
+            public d ProtName => protName;
+            [CompilationMapping(SourceConstructFlags.Field, 4)]
+            public e QVal => qVal;
+            [CompilationMapping(SourceConstructFlags.Field, 5)]
+            public f StDevR => stDevR;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ using Plotly.NET.LayoutObjects;
 
 namespace App
 {
-    public static class SamPlotting
+    public static partial class SamPlotting
     {
         internal sealed class UpperCutSelector : FSharpFunc<int, double>
         {

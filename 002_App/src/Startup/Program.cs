@@ -17,9 +17,8 @@ namespace Startup
         static StartupBanner()
         {
             BannerFormat = new global::Microsoft.FSharp.Core.PrintfFormat<global::Microsoft.FSharp.Core.Unit, global::System.IO.TextWriter, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit>("=====\nCheck if dotnet sdk reference can be rechanged to latest: https://stackoverflow.com/a/65934809 \n=====");
-            // Prints through App.Annotate.kj, not BannerFormat, so edits to the format string here
-            // do not change the console output.
-            global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.Unit>(global::System.Console.Out, global::App.Annotate.kj);
+            // Prints through App.Annotate.WriterLineFormat, which is BannerFormat.
+            global::Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<global::Microsoft.FSharp.Core.Unit>(global::System.Console.Out, global::App.Annotate.WriterLineFormat);
         }
     }
 }
