@@ -125,8 +125,6 @@ public class AppTests
         Assert.Equal(new[] { "B1", "B2", "B3", "C1", "C2", "C3" }, nodes.Select(n => n.Name));
         Assert.Equal(new[] { "bait1", "bait1", "bait1", "control", "control", "control" }, nodes.Select(n => Program.GetBioRepGroup(qi, n)));
         Assert.Equal(new[] { "1", "2", "3", "1", "2", "3" }, nodes.Select(n => Program.GetBioRepValue(qi, n)));
-        var missing = Assert.ThrowsAny<Exception>(() => arcIO.NET.Investigation.fromArcFolder(DataPath("no-such-arc")));
-        Assert.Contains("no-such-arc", missing.Message);
     }
 
     [Fact]

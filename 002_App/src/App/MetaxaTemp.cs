@@ -931,12 +931,14 @@ namespace App
         /// </summary>
         internal static IEnumerable<double> ImputeSeries(FSharpFunc<double, FSharpFunc<double, double>> sampleFunction, FSharpFunc<double, double> meanToCv, FSharpOption<double> lowMean, IEnumerable<double> values)
         {
-          double mean = ComputeMeanTwo(SeqModule.Filter<double>(NotNaNPredicate.Instance, values).GetEnumerator(), 0, 0.0);
           FSharpFunc<double, double> replacer;
           if (lowMean != null)
             replacer = new NaNLowMeanReplacer(sampleFunction, lowMean.Value, meanToCv.Invoke(lowMean.Value) * lowMean.Value);
           else
+          {
+            double mean = ComputeMeanTwo(SeqModule.Filter<double>(NotNaNPredicate.Instance, values).GetEnumerator(), 0, 0.0);
             replacer = new NaNSampleReplacer(sampleFunction, mean, meanToCv.Invoke(mean) * mean);
+          }
           return SeqModule.ToArray<double>(SeqModule.Map<double, double>(replacer, values));
         }
 
