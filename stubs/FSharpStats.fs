@@ -8,7 +8,6 @@ open System.Collections.Generic
 
 /// A column or row of a matrix, enumerable as its values.
 type Vector<'T>(values: 'T[]) =
-    member this.Values = values
     interface IEnumerable<'T> with
         member this.GetEnumerator() : IEnumerator<'T> = (values :> IEnumerable<'T>).GetEnumerator()
     interface IEnumerable with
@@ -16,7 +15,6 @@ type Vector<'T>(values: 'T[]) =
 
 /// A row of results, one per matrix column, enumerable as its values.
 type RowVector<'T>(values: 'T[]) =
-    member this.Values = values
     interface IEnumerable<'T> with
         member this.GetEnumerator() : IEnumerator<'T> = (values :> IEnumerable<'T>).GetEnumerator()
     interface IEnumerable with
@@ -117,7 +115,7 @@ module Outliers =
         { Lower = q1 - k * (q3 - q1); Upper = q3 + k * (q3 - q1) }
 
 module PostHoc =
-    type Contrast = { L: float; Statistic: float; Significance: float }
+    type Contrast = { Significance: float }
 
     let private withinGroups (contrasts: float[][]) (data: float[][]) =
         let means = data |> Array.map Array.average
@@ -133,7 +131,7 @@ module PostHoc =
         Array.map2 (fun (c: float[]) l ->
             let ss = l * l / (Array.map2 (fun ci (g: float[]) -> ci * ci / float g.Length) c data |> Array.sum)
             let f = ss / msWithin
-            { L = l; Statistic = f; Significance = 1.0 - MathNet.Numerics.Distributions.FisherSnedecor.CDF(1.0, dfWithin, f) }) contrasts estimates
+            { Significance = 1.0 - MathNet.Numerics.Distributions.FisherSnedecor.CDF(1.0, dfWithin, f) }) contrasts estimates
 
     /// P(range of k standard normals < w).
     let private rangeCdf (k: float) (w: float) =
@@ -157,7 +155,7 @@ module PostHoc =
         Array.map2 (fun (c: float[]) l ->
             let se = sqrt ((Array.map2 (fun ci (g: float[]) -> abs ci * msWithin / float g.Length) c data |> Array.sum) / 2.0)
             let q = abs l / se
-            { L = l; Statistic = q; Significance = 1.0 - studentizedRangeCdf (float data.Length) dfWithin q }) contrasts estimates
+            { Significance = 1.0 - studentizedRangeCdf (float data.Length) dfWithin q }) contrasts estimates
 
 /// SAM (significance analysis of microarrays) for two unpaired classes.
 module SAM =
