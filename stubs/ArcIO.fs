@@ -24,7 +24,7 @@ module Investigation =
             | part -> part.SharedStringTable.Elements<SharedStringItem>() |> Seq.map (fun item -> item.InnerText) |> Array.ofSeq
         let text (cell: Cell) =
             if cell.DataType <> null && cell.DataType.Value = CellValues.SharedString then shared.[int cell.CellValue.Text]
-            elif cell.DataType <> null && cell.DataType.Value = CellValues.InlineString then cell.InlineString.InnerText
+            elif cell.DataType <> null && cell.DataType.Value = CellValues.InlineString then (if cell.InlineString = null then "" else cell.InlineString.InnerText)
             elif cell.CellValue <> null then cell.CellValue.Text
             else ""
         [ for sheet in workbook.Workbook.Descendants<Sheet>() do
