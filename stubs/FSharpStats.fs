@@ -216,9 +216,10 @@ module SAM =
         let pooled = permuted |> Array.concat |> Array.sort
         let q25, q75 = FSharp.Stats.Quantile.compute 0.25 pooled, FSharp.Stats.Quantile.compute 0.75 pooled
         let pi0 = min 1.0 (float (finite |> Array.filter (fun d -> d >= q25 && d <= q75) |> Array.length) / (0.5 * float m))
-        let pooledAbs = pooled |> Array.map abs |> Array.sort
+        let permutedAbs = permuted |> Array.map (Array.map abs >> Array.sort)
         let observedAbs = finite |> Array.map abs |> Array.sort
-        let fdrAt t = min 1.0 (pi0 * float (countAtLeast pooledAbs t) / float iterations / float (countAtLeast observedAbs t))
+        // falsely called at t: the median over the permutations of the count of |d| at or beyond t.
+        let fdrAt t = min 1.0 (pi0 * FSharp.Stats.Quantile.compute 0.5 (permutedAbs |> Array.map (fun p -> float (countAtLeast p t))) / float (countAtLeast observedAbs t))
         // q-value: the smallest FDR of any threshold at or below the item's |d|.
         let qOfAbs = observedAbs |> Array.map fdrAt |> Array.scan min 1.0 |> Array.tail
         let qOf d = if System.Double.IsNaN d then nan else qOfAbs.[System.Array.BinarySearch(observedAbs, abs d) |> fun i -> if i < 0 then ~~~i else i]

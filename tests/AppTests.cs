@@ -36,7 +36,7 @@ public class AppTests
     public void P1_to_P4_the_workflow_annotates_tests_and_writes_every_file()
     {
         string runId = NewRunId();
-        string[] args = StartArgs(runId, "--fdr", "0.1");
+        string[] args = StartArgs(runId);
         var (code, output) = RunMain(args);
         Assert.Equal(0, code);
         foreach (var step in new[] { "Finished Annotation", "Start Analysis: bait1 vs Control", "Normalize Data", "Impute Data", "perform Quantile Normalization:false", "Perform Testing", "Compute Summary Statistics", "Done!" })
@@ -52,7 +52,9 @@ public class AppTests
         Assert.Equal(args, File.ReadAllLines(Path.Combine(folder, "params.txt")));
 
         var result = ReadResult(runId);
-        Assert.True(result.GetColumn<bool>("IsSignificant")["P003"]);
+        // At the default FDR the four proteins raised in the bait are significant, an unchanged one is not.
+        foreach (var raised in new[] { "P003", "P012", "P021", "P030" })
+            Assert.True(result.GetColumn<bool>("IsSignificant")[raised]);
         Assert.False(result.GetColumn<bool>("IsSignificant")["P001"]);
         double fc = result.GetColumn<double>("log2FC_Bait_Minus_Control")["P003"];
         Assert.InRange(fc, 2.5, 3.5);
@@ -66,17 +68,17 @@ public class AppTests
     }
 
     [Fact]
-    public void P4_performnormalization_equalizes_the_samples_and_the_default_fdr_is_stricter()
+    public void P4_performnormalization_equalizes_the_samples_and_fdr_0_calls_nothing()
     {
         string runId = NewRunId();
-        var (code, output) = RunMain(StartArgs(runId, "--performnormalization"));
+        var (code, output) = RunMain(StartArgs(runId, "--performnormalization", "--fdr", "0"));
         Assert.Equal(0, code);
         Assert.Contains("perform Quantile Normalization:true", output);
         var result = ReadResult(runId);
         Assert.Equal(SortedColumn(result, "B1 Intensity"), SortedColumn(result, "C3 Intensity"));
-        // With three against three samples no q-value reaches the default FDR of 0.01.
+        // Significant means a q-value below the FDR, so the raised proteins called at the default are not.
         Assert.DoesNotContain(true, result.GetColumn<bool>("IsSignificant").Values);
-        Assert.Equal(new[] { "--performnormalization" }, File.ReadAllLines(Path.Combine(runId, "bait1", "params.txt")).Skip(8));
+        Assert.Equal(new[] { "--performnormalization", "--fdr", "0" }, File.ReadAllLines(Path.Combine(runId, "bait1", "params.txt")).Skip(8));
     }
 
     [Fact]
