@@ -137,7 +137,7 @@ public class MetaXaTests
         columns.Add("Wide", new Series<string, double>(Samples, new[] { 1000.0, 3.0, 10.0, 1.0, 2000.0, 2.0 }));
         var grouped = MetaXaCore.Group.groupRowsByGroupedFactors(GroupedDesign(), columns.Frame);
         var seen = new List<Tuple<double, double>>();
-        var learn = FuncConvert.FromFunc<IEnumerable<Tuple<double, double>>, FSharpFunc<double, double>>(pairs => { seen.AddRange(pairs); return FuncConvert.FromFunc<double, double>(x => 0.5); });
+        var learn = FuncConvert.FromFunc<IEnumerable<Tuple<double, double>>, FSharpFunc<double, double>>(pairs => { seen.AddRange(pairs); return FuncConvert.FromFunc<double, double>(x => x); });
         var sample = FuncConvert.FromFunc<double, double, double>((mu, sigma) => mu + sigma);
 
         foreach (var quantile in new[] { FSharpOption<double>.Some(0.1), null })
@@ -147,8 +147,9 @@ public class MetaXaTests
             Assert.Equal(8, seen.Count);
             Assert.Equal(seen.Select(p => p.Item1).OrderBy(x => x), seen.Select(p => p.Item1));
             Assert.Equal(Math.Log((1 + 2 + 3 + 10 + 11 + 12) / 6.0, 2.0), seen[0].Item1, 10);
-            Assert.Equal(new[] { 1.5, 2.5, 3.5, 10.5, 11.5, 12.5 }, imputed.GetColumn<double>("G0").Values);
-            Assert.Equal(1000.5, imputed.GetColumn<double>("Wide")["S1"]);
+            // The learned spread is looked up at log2 of each value t, so t is drawn with spread log2 t.
+            Assert.Equal(new[] { 1.0, 2.0, 3.0, 10.0, 11.0, 12.0 }.Select(t => t + Math.Log(t, 2.0)), imputed.GetColumn<double>("G0").Values);
+            Assert.Equal(1000.0 + Math.Log(1000.0, 2.0), imputed.GetColumn<double>("Wide")["S1"]);
         }
     }
 

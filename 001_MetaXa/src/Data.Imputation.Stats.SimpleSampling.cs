@@ -24,7 +24,7 @@ namespace MetaXa
                         {
                             throw new ArgumentNullException("array");
                         }
-                        if (Array.Exists(data, value => value == missing))
+                        if (Array.Exists(data, value => missing.Equals(value)))
                         {
                             return double.NaN;
                         }

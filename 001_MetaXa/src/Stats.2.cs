@@ -135,11 +135,11 @@ namespace MetaXa
                                     })));
                     }
 
-                    // Each value t is passed to sampleFunction together with dependence(t), so t
-                    // must be on the log2 scale the fit was learned on for the spread to match.
+                    // Each value t is passed to sampleFunction together with dependence(log2 t),
+                    // the scale the fit was learned on, so the spread matches.
                     FSharpFunc<IEnumerable<double>, IEnumerable<double>> sampleSome =
                         FSharpFunc<IEnumerable<double>, IEnumerable<double>>.FromConverter(
-                            enumT => enumT.Select(t => sampleFunction.Invoke(t).Invoke(dependence.Invoke(t))));
+                            enumT => enumT.Select(t => sampleFunction.Invoke(t).Invoke(dependence.Invoke(Math.Log(t, 2.0)))));
                     // Built from the unfiltered columns of grouped, so columns dropped by the zero
                     // spread or outlier filters are still sampled here.
                     var estimationFrame =

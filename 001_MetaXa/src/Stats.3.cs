@@ -28,8 +28,8 @@ namespace MetaXa
                                     .DropSparseColumns()
                                     .GetColumns<double>()
                                     .Select(column => ratiosToGeometricMean(column.Key, column.Value)));
-                        // The frame is transposed so the median runs across samples, which gives
-                        // one factor per row key (gene).
+                        // The frame is transposed so the median runs over each sample's ratios,
+                        // which gives one factor per row key (sample).
                         var medianOfAdjustments = Deedle.Stats.median<string, string>(adjustments.Transpose());
 
                         var fig =
