@@ -555,7 +555,7 @@ namespace MetaXa
                     {
                         // Each column of grouped is tested on its own. The result is one series of
                         // p-values per column, keyed by the column name.
-                        Series<string, Series<string, double>> columnResults = Series.Map<string, Series<Tuple<string, string>, double>, Series<string, double>>(new da(postHoc), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
+                        Series<string, Series<string, double>> columnResults = Series.Map<string, Series<Tuple<string, string>, double>, Series<string, double>>(new ColumnPostHocTester(postHoc), FrameModule.GetColumns<Tuple<string, string>, string, double>(grouped));
                         // The column names become the row keys of the output. Columns of the
                         // output come from the keys of each result series, so rows with differing
                         // keys leave missing cells.
@@ -563,10 +563,10 @@ namespace MetaXa
                     }
 
                     [Serializable]
-                    internal sealed class cv : FSharpFunc<Series<Tuple<string, string>, double>, double[]>
+                    internal sealed class SeriesToArrayConverter : FSharpFunc<Series<Tuple<string, string>, double>, double[]>
                     {
                         [DebuggerNonUserCode]
-                        internal cv()
+                        internal SeriesToArrayConverter()
                         {
                         }
 
@@ -578,55 +578,55 @@ namespace MetaXa
                             return ArrayModule.OfSeq(x.Values);
                         }
 
-                        internal static readonly cv jq = new cv();
+                        internal static readonly SeriesToArrayConverter Instance = new SeriesToArrayConverter();
                     }
 
                     [Serializable]
-                    internal sealed class cx : FSharpFunc<string, string>
+                    internal sealed class PartialFormat : FSharpFunc<string, string>
                     {
                         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-                        public FSharpFunc<string, string> clo2;
+                        public FSharpFunc<string, string> format;
 
                         [DebuggerNonUserCode]
-                        internal cx(FSharpFunc<string, string> clo2)
+                        internal PartialFormat(FSharpFunc<string, string> format)
                         {
-                            this.clo2 = clo2;
+                            this.format = format;
                         }
 
-                        public override string Invoke(string arg20)
+                        public override string Invoke(string second)
                         {
-                            return clo2.Invoke(arg20);
+                            return format.Invoke(second);
                         }
                     }
 
                     [Serializable]
-                    internal sealed class cy : FSharpFunc<string, FSharpFunc<string, string>>
+                    internal sealed class CurriedFormat : FSharpFunc<string, FSharpFunc<string, string>>
                     {
                         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-                        public FSharpFunc<string, FSharpFunc<string, string>> clo1;
+                        public FSharpFunc<string, FSharpFunc<string, string>> format;
 
                         [DebuggerNonUserCode]
-                        internal cy(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+                        internal CurriedFormat(FSharpFunc<string, FSharpFunc<string, string>> format)
                         {
-                            this.clo1 = clo1;
+                            this.format = format;
                         }
 
                         /// <summary>
                         /// Applies the first string argument now and wraps the partial function, so
                         /// the second argument can be applied later.
                         /// </summary>
-                        public override FSharpFunc<string, string> Invoke(string arg10)
+                        public override FSharpFunc<string, string> Invoke(string first)
                         {
-                            FSharpFunc<string, string> partial = clo1.Invoke(arg10);
-                            return new cx(partial);
+                            FSharpFunc<string, string> partial = format.Invoke(first);
+                            return new PartialFormat(partial);
                         }
                     }
 
                     [Serializable]
-                    internal sealed class cz : OptimizedClosures.FSharpFunc<Tuple<string, string>, double, Tuple<string, double>>
+                    internal sealed class ContrastNameFormatter : OptimizedClosures.FSharpFunc<Tuple<string, string>, double, Tuple<string, double>>
                     {
                         [DebuggerNonUserCode]
-                        internal cz()
+                        internal ContrastNameFormatter()
                         {
                         }
 
@@ -639,11 +639,11 @@ namespace MetaXa
                             // Builds result names such as PostHoc_A_Vs_B from the two group labels
                             // of a contrast. The first label always comes first.
                             FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("PostHoc_%s_Vs_%s"));
-                            string formattedString = FSharpFunc<string, string>.InvokeFast<string>(new cy(format), desc.Item1, desc.Item2);
+                            string formattedString = FSharpFunc<string, string>.InvokeFast<string>(new CurriedFormat(format), desc.Item1, desc.Item2);
                             return new Tuple<string, double>(formattedString, pVal);
                         }
 
-                        internal static readonly cz jr = new cz();
+                        internal static readonly ContrastNameFormatter Instance = new ContrastNameFormatter();
                     }
 
                     /// <summary>
@@ -651,12 +651,12 @@ namespace MetaXa
                     /// computeColumnWise.
                     /// </summary>
                     [Serializable]
-                    internal sealed class da : OptimizedClosures.FSharpFunc<string, Series<Tuple<string, string>, double>, Series<string, double>>
+                    internal sealed class ColumnPostHocTester : OptimizedClosures.FSharpFunc<string, Series<Tuple<string, string>, double>, Series<string, double>>
                     {
                         public FSharpFunc<double[][], FSharpFunc<double[][], double[]>> postHoc;
 
                         [DebuggerNonUserCode]
-                        internal da(FSharpFunc<double[][], FSharpFunc<double[][], double[]>> postHoc)
+                        internal ColumnPostHocTester(FSharpFunc<double[][], FSharpFunc<double[][], double[]>> postHoc)
                         {
                             this.postHoc = postHoc;
                         }
@@ -668,7 +668,7 @@ namespace MetaXa
                         public override Series<string, double> Invoke(string columnKey, Series<Tuple<string, string>, double> column)
                         {
                             string[] groups = ArrayModule.Distinct(ArrayModule.Map(FSharpFunc<Tuple<string, string>, string>.FromConverter(k => k.Item1), ArrayModule.OfSeq(column.Keys)));
-                            double[][] data = ArrayModule.Map(FSharpFunc<string, double[]>.FromConverter(g => cv.jq.Invoke(column.Where(kv => string.Equals(kv.Key.Item1, g)))), groups);
+                            double[][] data = ArrayModule.Map(FSharpFunc<string, double[]>.FromConverter(g => SeriesToArrayConverter.Instance.Invoke(column.Where(kv => string.Equals(kv.Key.Item1, g)))), groups);
                             List<Tuple<string, string>> pairs = new List<Tuple<string, string>>();
                             List<double[]> contrasts = new List<double[]>();
                             for (int i = 0; i < groups.Length; i++)
@@ -686,7 +686,7 @@ namespace MetaXa
                             string[] names = new string[pairs.Count];
                             for (int i = 0; i < names.Length; i++)
                             {
-                                names[i] = cz.jr.Invoke(pairs[i], significances[i]).Item1;
+                                names[i] = ContrastNameFormatter.Instance.Invoke(pairs[i], significances[i]).Item1;
                             }
                             return new Series<string, double>(names, significances);
                         }
@@ -709,7 +709,7 @@ namespace MetaXa
                     /// starting count and log sum, normally 0 and 0.0. The enumerator is consumed.
                     /// </summary>
                     [DebuggerNonUserCode]
-                    internal static double js(IEnumerator<double> e, int n, double acc)
+                    internal static double geometricMeanOfRemaining(IEnumerator<double> e, int n, double acc)
                     {
                         double num = 0.0;
                         while (e.MoveNext())

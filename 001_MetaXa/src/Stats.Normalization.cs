@@ -55,7 +55,7 @@ namespace MetaXa
                     /// </summary>
                     static Deedle.Series<string, double> ratiosToGeometricMean(string key, Deedle.Series<string, double> column)
                     {
-                        return column / js(column.Values.GetEnumerator(), 0, 0.0);
+                        return column / geometricMeanOfRemaining(column.Values.GetEnumerator(), 0, 0.0);
                     }
                 }
             }
