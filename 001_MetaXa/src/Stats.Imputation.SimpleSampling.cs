@@ -113,11 +113,11 @@ namespace MetaXa
                     }
                     else
                     {
-                        var num = quantileForLowMean.Value;
+                        var quantile = quantileForLowMean.Value;
                         // The abundance at the chosen quantile, marked as its own point over the
                         // quantile curve.
-                        var denom = Quantile.compute(num, actualMeans);
-                        lowMeanQuantile = FSharpOption<double>.Some(denom);
+                        var abundanceAtQuantile = Quantile.compute(quantile, actualMeans);
+                        lowMeanQuantile = FSharpOption<double>.Some(abundanceAtQuantile);
                         var quant05 =
                             Operators.OperatorIntrinsics.RangeDouble(0.05, 0.05, 0.95)
                                 .ToArray()
@@ -131,7 +131,7 @@ namespace MetaXa
                                         Chart.withTraceInfo(FSharpOption<string>.Some("quantiles VS Abundance"), null, null, null, null, null).Invoke(
                                             Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(quant05, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null)),
                                         Chart.withTraceInfo(FSharpOption<string>.Some("selected quantile"), null, null, null, null, null).Invoke(
-                                            Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(new[] { num }, new[] { denom }, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null))
+                                            Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, IConvertible>(new[] { quantile }, new[] { abundanceAtQuantile }, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null))
                                     })));
                     }
 

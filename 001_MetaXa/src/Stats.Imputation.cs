@@ -711,32 +711,27 @@ namespace MetaXa
                     [DebuggerNonUserCode]
                     internal static double geometricMeanOfRemaining(IEnumerator<double> e, int n, double acc)
                     {
-                        double num = 0.0;
                         while (e.MoveNext())
                         {
                             // Each pass adds one log term and counts it, so on exit acc is the sum
                             // of logs and n is how many values were read, including any count
                             // passed in.
-                            IEnumerator<double> enumerator = e;
-                            int num2 = n + 1;
                             // A zero value gives a log of negative infinity and pulls the result
                             // to 0. A negative value gives NaN, and that NaN carries through to
                             // the result.
                             acc += Math.Log(e.Current);
-                            n = num2;
-                            e = enumerator;
+                            n += 1;
                         }
 
                         if (n > 0)
                         {
                             // The geometric mean is exp of the mean log. For example, values 2 and
                             // 8 give logs summing to ln 16, and exp(ln 16 / 2) = 4.
-                            return Math.Exp(acc / (double)n);
+                            return Math.Exp(acc / n);
                         }
 
-                        // With no values this is 0.0 / 0.0, so an empty input returns NaN rather
-                        // than throwing.
-                        return num / 0.0;
+                        // With no values an empty input returns NaN rather than throwing.
+                        return double.NaN;
                     }
                 }
             }

@@ -62,19 +62,16 @@ internal static void SwapItems(int left, int right, double[] items) {
   items[right] = tempItem;
 }
 /// <summary>
-/// Returns the largest of curr and input[index..rigthIndex], both ends inclusive, and returns curr
+/// Returns the largest of curr and input[index..rightIndex], both ends inclusive, and returns curr
 /// unchanged when the range is empty. A NaN element never replaces curr because any comparison with
 /// NaN is false.
 /// </summary>
-internal static double FindMaxInRange(double curr, int index, int rigthIndex, double[] input) {
-  while (index <= rigthIndex) {
+internal static double FindMaxInRange(double curr, int index, int rightIndex, double[] input) {
+  while (index <= rightIndex) {
     double val = input[index];
     if (curr < val)
       curr = val;
-    int nextIndex = index + 1;
-    int nextRight = rigthIndex;
-    rigthIndex = nextRight;
-    index = nextIndex;
+    index = index + 1;
   }
   return curr;
 }
@@ -90,16 +87,14 @@ internal static int PartitionAroundPivot(double[] items, int right, double pivot
     if (a != a) {
       // On a NaN the scan stops at once by jumping j to right, and the result becomes ~j, a
       // negative value that marks the NaN.
-      int notIndex = ~j;
+      i = ~j;
       j = right;
-      i = notIndex;
     } else {
       /* compare to pivot */
       if (a <= pivot) {
         // Grow the region of values at most the pivot by one and move the current element into it.
-        int x = i + 1;
-        SwapItems(x, j, items);
-        i = x;
+        i = i + 1;
+        SwapItems(i, j, items);
         j = j + 1;
       } else {
         j = j + 1;
@@ -109,14 +104,12 @@ internal static int PartitionAroundPivot(double[] items, int right, double pivot
   return i;
 }
 internal static Tuple<double, double> SelectMiddlePair(double[] items, int left, int right, int k) {
-  double ck = 0.0;
   while (true) {
-    FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
     // Quickselect with a random pivot: each round partitions items[left..right] around one element
     // and keeps only the side that still holds rank k. The array is reordered in place, so callers
     // must pass a copy they can give up.
-    int startIndex = left + (rndgen.NextInt() % (right - left + 1));
-    int index = default;
+    int startIndex = left + (FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1));
+    int index;
     {
       double pivot = items[startIndex];
       /* if isnan(pivot) then exit */
@@ -139,35 +132,34 @@ internal static Tuple<double, double> SelectMiddlePair(double[] items, int left,
         }
       }
     }
-    int idx = index;
-    if (idx < 0) {
+    if (index < 0) {
       break;
-    } else if (idx < k) {
-      left = idx + 1;
+    } else if (index < k) {
+      left = index + 1;
     } else {
-      if (idx <= k) {
+      if (index <= k) {
       /* Found */
         if (items.Length % 2 == 0) {
-          // For even n, k = n/2 selects the upper middle value, and every element left of idx is
-          // no larger. The lower middle is therefore the maximum of items[0..idx-1]. For example,
+          // For even n, k = n/2 selects the upper middle value, and every element left of index is
+          // no larger. The lower middle is therefore the maximum of items[0..index-1]. For example,
           // [4,1,3,2] with k = 2 settles on 3 at index 2 with {1,2} to its left, giving the pair
-          // (2,3). idx is at least 1 here, so idx - 1 is in range.
-          double curr = items[idx - 1];
-          return new Tuple<double, double>(FindMaxInRange(curr, 0, idx - 1, items), items[idx]);
+          // (2,3). index is at least 1 here, so index - 1 is in range.
+          double curr = items[index - 1];
+          return new Tuple<double, double>(FindMaxInRange(curr, 0, index - 1, items), items[index]);
         } else {
           // For odd n, k = n/2 is the exact middle; for 5 values k = 2, and the pair repeats that
           // value so the caller's average returns it unchanged.
-          double m = items[idx];
+          double m = items[index];
           return new Tuple<double, double>(m, m);
         }
       }
 
-      right = idx - 1;
+      right = index - 1;
     }
   }
-  // Reached only through the NaN break. ck is 0, so both items are 0/0, which is NaN, and a NaN
-  // median propagates to the caller.
-  return new Tuple<double, double>(ck / 0.0, ck / 0.0);
+  // Reached only through the NaN break: both items are NaN, and a NaN median propagates to the
+  // caller.
+  return new Tuple<double, double>(double.NaN, double.NaN);
 }
 /// <summary>
 /// Returns one shared stateless instance. T only fixes the argument type of the constant function
@@ -178,22 +170,17 @@ internal static FSharpFunc<IEnumerable<Tuple<double, double>>, FSharpFunc<T, dou
 }
 /// <summary>
 /// Mean of the values still left in the enumerator, added to a running count n and sum acc. With no
-/// values at all (n = 0) it returns 0/0, which is NaN.
+/// values at all (n = 0) it returns NaN.
 /// </summary>
 internal static double ComputeMeanOfSequence(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -202,18 +189,13 @@ internal static double ComputeMeanOfSequence(IEnumerator<double> e, int n, doubl
 /// </summary>
 internal static double ComputeAverageOfSequence(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -222,18 +204,13 @@ internal static double ComputeAverageOfSequence(IEnumerator<double> e, int n, do
 /// </summary>
 internal static double ComputeMeanOfValues(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -242,18 +219,13 @@ internal static double ComputeMeanOfValues(IEnumerator<double> e, int n, double 
 /// </summary>
 internal static double ComputeAverageOfValues(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -262,18 +234,13 @@ internal static double ComputeAverageOfValues(IEnumerator<double> e, int n, doub
 /// </summary>
 internal static double ComputeMeanOfItems(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -282,18 +249,13 @@ internal static double ComputeMeanOfItems(IEnumerator<double> e, int n, double a
 /// </summary>
 internal static double ComputeAverageOfItems(IEnumerator<double> e, int n, double acc) {
   while (e.MoveNext()) {
-    IEnumerator<double> nextEnumerator = e;
-    int nextCount = n + 1;
-    double nextAcc = acc + e.Current;
-    e = nextEnumerator;
-    n = nextCount;
-    acc = nextAcc;
+    n = n + 1;
+    acc = acc + e.Current;
   }
   if (n > 0) {
     return acc / n;
   } else {
-    double m = 0.0;
-    return m / 0.0;
+    return double.NaN;
   }
 }
 /// <summary>
@@ -607,21 +569,17 @@ public static int Main(string[] args) {
     /// as a function that returns that number for any argument. An empty input yields NaN.
     /// </summary>
     public override FSharpFunc<T, double> Invoke(IEnumerable<Tuple<double, double>> data) {
-      double m = 0.0;
-      IEnumerable<double> doubleEnumerable = SeqModule.Map<Tuple<double, double>, double>(SecondItemSelector.Instance, data);
-      double[] asArray = SeqModule.ToArray<double>(doubleEnumerable);
+      double[] asArray = SeqModule.ToArray<double>(SeqModule.Map<Tuple<double, double>, double>(SecondItemSelector.Instance, data));
       double median;
       if (asArray.Length > 0) {
         // SelectMiddlePair reorders its array, so it works on a copy.
         double[] input = ArrayModule.Copy<double>(asArray);
-        int numElements = input.Length;
-        int k = numElements / 2;
-        Tuple<double, double> tuple = SelectMiddlePair(input, 0, input.Length - 1, k);
+        Tuple<double, double> tuple = SelectMiddlePair(input, 0, input.Length - 1, input.Length / 2);
         // Averaging the pair gives the usual median. For (2,3) it is 2.5; for an odd count both
         // items are equal.
-        median = (tuple.Item1 + tuple.Item2) / (1.0 + 1.0);
+        median = (tuple.Item1 + tuple.Item2) / 2.0;
       } else {
-        median = m / 0.0;
+        median = double.NaN;
       }
       return new ConstantFunction<T>(median);
     }
@@ -730,7 +688,7 @@ public static int Main(string[] args) {
       this.Labels = labels;
     }
     public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some(c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
       return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
@@ -750,7 +708,7 @@ public static int Main(string[] args) {
       this.Labels = labels;
     }
     public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some(c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
       return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
@@ -761,7 +719,7 @@ public static int Main(string[] args) {
       this.Labels = labels;
     }
     public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some(c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
       return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }
@@ -772,7 +730,7 @@ public static int Main(string[] args) {
       this.Labels = labels;
     }
     public override GenericChart Invoke(int i, FSharp.Stats.Vector<double> c) {
-      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some((IEnumerable<double>)c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+      GenericChart histogram = Plotly.NET.Chart2D_Histogram.Chart.Histogram<double, IConvertible, IConvertible>(FSharpOption<IEnumerable<double>>.Some(c), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
       return Chart.withTraceInfo(FSharpOption<string>.Some(Labels[i]), null, null, null, null, null).Invoke(histogram);
     }
   }

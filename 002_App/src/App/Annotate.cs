@@ -123,16 +123,15 @@ namespace App
                 public override FSharpOption<Series<string, string>> Invoke(string ident) {
                     // Truncation happens before lookup, so the warning reports the truncated id,
                     // not the raw one.
-                    var ident1 = truncateID.Invoke(ident); 
-                    var res = frame.TryGetRow<string>(ident1);
-                    var flag = res.HasValue;
-                    if (flag){
+                    var truncatedId = truncateID.Invoke(ident); 
+                    var res = frame.TryGetRow<string>(truncatedId);
+                    if (res.HasValue){
                         return FSharpOption<Series<string, string>>.Some(res.Value);
                     } else
                     {
                         var fprintfFormat = new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, Microsoft.FSharp.Core.Unit>, TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, string>("Warning: The following id could not be found within mapping file: %s");
                         var arg = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(Console.Out, fprintfFormat);
-                        arg.Invoke(ident1);
+                        arg.Invoke(truncatedId);
                         // Null is how None is represented for FSharpOption, which tells Choose to
                         // skip this id.
                         return null;

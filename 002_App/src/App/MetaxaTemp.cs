@@ -105,11 +105,10 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
             // The pivot comes from the shared FSharp.Stats generator. Which slots hold which
             // values afterwards varies between runs, while the selected value for NaN-free input
             // does not.
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -189,8 +188,7 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -391,8 +389,7 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -470,8 +467,7 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -661,8 +657,7 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -740,8 +735,7 @@ namespace App
           {
             if (left == right)
               return arr[left];
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = arr[pivotIndex];
             int position;
             if (pivot != pivot)
@@ -1012,7 +1006,7 @@ namespace App
               // because h is at least 1/3 for q in [0, 1]. The result interpolates between the
               // a-th and (a+1)-th smallest means. For means [10, 20, 30, 40] and q = 0.5: h = 2.5
               // and a = 2, giving 20 + 0.5·(30 − 20) = 25.
-              double h = ((double) data.Length + 1.0 / 3.0) * q + 1.0 / 3.0;
+              double h = (data.Length + 1.0 / 3.0) * q + 1.0 / 3.0;
               int a = (int) h;
               // A q outside [0, 1], or no means at all, gives NaN without any selection.
               double abundance = q < 0.0 || q > 1.0 || data.Length == 0 ? double.NaN : LowerQuantileOrMin(q, data, h, a, null);
@@ -1025,7 +1019,7 @@ namespace App
           {
             double quantile = quantileForLowMean.Value;
             double[] data = ArrayModule.Copy<double>(means);
-            double h = ((double) data.Length + 1.0 / 3.0) * quantile + 1.0 / 3.0;
+            double h = (data.Length + 1.0 / 3.0) * quantile + 1.0 / 3.0;
             int a = (int) h;
             // The mean at the requested quantile. It is NaN if the quantile lies outside [0, 1] or
             // no feature passed the filters.
@@ -1039,7 +1033,7 @@ namespace App
             {
               double q = quantiles[index];
               double[] values = ArrayModule.Copy<double>(means);
-              double position = ((double) values.Length + 1.0 / 3.0) * q + 1.0 / 3.0;
+              double position = (values.Length + 1.0 / 3.0) * q + 1.0 / 3.0;
               int rank = (int) position;
               double abundance = q < 0.0 || q > 1.0 || values.Length == 0 ? double.NaN : LowerQuantileOrMinAlt(q, values, position, rank, null);
               quantileToAbundance[index] = new Tuple<double, double>(q, abundance);
@@ -1114,7 +1108,7 @@ namespace App
           /// Equals is used because NaN == NaN is false. A pair is kept only when neither the mean
           /// nor the CV is NaN.
           /// </summary>
-          public override sealed bool Invoke(Tuple<double, double> x) => !((IEquatable<double>) double.NaN).Equals(x.Item1) && !((IEquatable<double>) double.NaN).Equals(x.Item2);
+          public override sealed bool Invoke(Tuple<double, double> x) => !double.NaN.Equals(x.Item1) && !double.NaN.Equals(x.Item2);
 
           internal static readonly NonNaNPairFilter Instance = new NonNaNPairFilter();
         }
@@ -1158,45 +1152,45 @@ namespace App
         [Serializable]
         internal sealed class CapturedValueMatchA : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchA(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchA(double matchValue) => this.matchValue = matchValue;
 
           /// <summary>
           /// Equals, unlike ==, reports NaN as equal to NaN. Built with double.NaN, this predicate
           /// is therefore true exactly for NaN values.
           /// </summary>
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
         internal sealed class CapturedValueMatchB : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchB(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchB(double matchValue) => this.matchValue = matchValue;
 
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
         internal sealed class CapturedValueMatchC : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchC(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchC(double matchValue) => this.matchValue = matchValue;
 
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
         internal sealed class CapturedValueMatchD : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchD(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchD(double matchValue) => this.matchValue = matchValue;
 
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
@@ -1217,21 +1211,21 @@ namespace App
         [Serializable]
         internal sealed class CapturedValueMatchE : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchE(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchE(double matchValue) => this.matchValue = matchValue;
 
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
         internal sealed class CapturedValueMatchF : FSharpFunc<double, bool>
         {
-          public double objectArg;
+          public double matchValue;
 
-          internal CapturedValueMatchF(double objectArg) => this.objectArg = objectArg;
+          internal CapturedValueMatchF(double matchValue) => this.matchValue = matchValue;
 
-          public override sealed bool Invoke(double x) => ((IEquatable<double>) this.objectArg).Equals(x);
+          public override sealed bool Invoke(double x) => this.matchValue.Equals(x);
         }
 
         [Serializable]
@@ -1389,9 +1383,9 @@ namespace App
       {
         internal static void SwapItems(int left, int right, double[] items)
         {
-          double num = items[left];
+          double swap = items[left];
           items[left] = items[right];
-          items[right] = num;
+          items[right] = swap;
         }
 
         /// <summary>
@@ -1444,8 +1438,7 @@ namespace App
           int position;
           while (true)
           {
-            FSharp.Stats.Random.IRandom rndgen = FSharp.Stats.Random.rndgen;
-            int pivotIndex = left + rndgen.NextInt() % (right - left + 1);
+            int pivotIndex = left + FSharp.Stats.Random.rndgen.NextInt() % (right - left + 1);
             double pivot = items[pivotIndex];
             if (pivot != pivot)
               position = ~pivotIndex;
