@@ -271,12 +271,12 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   string[] allColsOfIBait = allBaitSamples.Select(x => x.Name + " Intensity").ToArray();
   string[] allColsOfIControl = allControlSamples.Select(x => x.Name + " Intensity").ToArray();
   string[] columnsForAnalysis = ArrayModule.Concat<string>(new string[][] { allColsOfIBait, allColsOfIControl });
-  Frame<string, string> dataForAnalysis_1 = dataForAnalysis.Columns[columnsForAnalysis];
+  Frame<string, string> baitAndControlData = dataForAnalysis.Columns[columnsForAnalysis];
   Console.WriteLine("Normalize Data");
   // Bait and control are normalized separately. The input is transposed so that samples become
   // rows, and each call returns the frame plus three charts.
-  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> baitNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIBait]));
-  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> controlNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(dataForAnalysis_1.Columns[allColsOfIControl]));
+  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> baitNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(baitAndControlData.Columns[allColsOfIBait]));
+  Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart> controlNormalization = App.MetaxaTemp.Global.MedianOfRatios.medianOfRatiosWide(FrameModule.Transpose<string, string>(baitAndControlData.Columns[allColsOfIControl]));
   Frame<string, string> medianNormedData = FrameModule.Merge<string, string>(baitNormalization.Item1, controlNormalization.Item1);
   GenericChart before = Chart.combine(FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item2), FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item2), FSharpList<GenericChart>.Empty)));
   GenericChart correctionGC = Chart.combine(FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Bait"), null, null, null, null, null).Invoke(baitNormalization.Item3), FSharpList<GenericChart>.Cons(Chart.withTraceInfo(FSharpOption<string>.Some("Control"), null, null, null, null, null).Invoke(controlNormalization.Item3), FSharpList<GenericChart>.Empty)));
@@ -304,10 +304,10 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   // After this, rows are proteins and columns are sample columns. Testing and the summary
   // statistics rely on that layout.
   Frame<string, string> transposed = imputedData.Transpose();
-  string[] preImputationLabels = ArrayModule.OfSeq<string>(dataForAnalysis_1.ColumnKeys);
+  string[] preImputationLabels = ArrayModule.OfSeq<string>(baitAndControlData.ColumnKeys);
   // Histograms of the data before imputation: log2 of the raw analysis columns, with missing
   // entries still NaN. Labels are looked up by column position.
-  RowVector<GenericChart> preImputationHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new ColumnHistogramMapper(preImputationLabels), MatrixModule.ofJaggedArray(FrameModule.MapValues<double, double, string, string>(Log2AbundanceMapper.Instance, dataForAnalysis_1).ToJaggedArray<double>()));
+  RowVector<GenericChart> preImputationHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new ColumnHistogramMapper(preImputationLabels), MatrixModule.ofJaggedArray(FrameModule.MapValues<double, double, string, string>(Log2AbundanceMapper.Instance, baitAndControlData).ToJaggedArray<double>()));
   GenericChart combinedPre = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2 Abundance"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.combine(preImputationHistograms));
   string[] imputedLabels = ArrayModule.OfSeq<string>(transposed.ColumnKeys);
   RowVector<GenericChart> imputedHistograms = MatrixModule.Generic.mapiCols<double, GenericChart>(new RawHistogramMapper(imputedLabels), MatrixModule.ofJaggedArray(transposed.ToJaggedArray<double>()));
@@ -344,10 +344,10 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   Console.WriteLine("Compute Summary Statistics");
   // Missing counts use the data before imputation, because imputation fills every NaN. Zero and
   // negative intensities count as missing here, since they were turned into NaN on load.
-  Series<string, int> missingIBait = Series.Map<string, ObjectSeries<string>, int>(new BaitNaNCounter(allColsOfIBait), dataForAnalysis_1.Columns[allColsOfIBait].Rows);
-  Series<string, int> missingIControl = Series.Map<string, ObjectSeries<string>, int>(new ControlNaNCounter(allColsOfIControl), dataForAnalysis_1.Columns[allColsOfIControl].Rows);
+  Series<string, int> missingIBait = Series.Map<string, ObjectSeries<string>, int>(new BaitNaNCounter(allColsOfIBait), baitAndControlData.Columns[allColsOfIBait].Rows);
+  Series<string, int> missingIControl = Series.Map<string, ObjectSeries<string>, int>(new ControlNaNCounter(allColsOfIControl), baitAndControlData.Columns[allColsOfIControl].Rows);
   Series<string, double> log2FoldChange = Series.Map<string, ObjectSeries<string>, double>(new BaitControlMeanMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
-  Series<string, double> maxMeanAbundance = Series.Map<string, ObjectSeries<string>, double>(new BaitControlStdMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
+  Series<string, double> maxMeanAbundance = Series.Map<string, ObjectSeries<string>, double>(new BaitControlMaxMeanMapper(allColsOfIBait, allColsOfIControl), normalizedData.Rows);
   Series<string, double> meanAbundanceBait = Series.Map<string, ObjectSeries<string>, double>(new BaitMeanMapper(allColsOfIBait), normalizedData.Rows);
   Series<string, double> meanAbundanceControl = Series.Map<string, ObjectSeries<string>, double>(new ControlMeanMapper(allColsOfIControl), normalizedData.Rows);
   // Transposed so that the column-wise stdDev gives one value per protein.
@@ -384,17 +384,17 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   GenericChart quantileAfterNormPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(quantileAfterNorm);
   Chart.saveHtml(folderOutput + "/7_QuantilNorm_AfterNormChart.html", null).Invoke(quantileAfterNormPlot);
   GenericChart sam = App.SamPlotting.createSAMChart(SAMresult);
-  GenericChart chart = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(sam);
-  Chart.saveHtml(folderOutput + "/8_Testing_SAM.html", null).Invoke(chart);
+  GenericChart samPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(sam);
+  Chart.saveHtml(folderOutput + "/8_Testing_SAM.html", null).Invoke(samPlot);
   GenericChart histogram = App.Plotting.plotHisto(plotData);
-  GenericChart chart_1 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(histogram);
-  Chart.saveHtml(folderOutput + "/9_Testing_DifferencesHistogram.html", null).Invoke(chart_1);
+  GenericChart histogramPlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(histogram);
+  Chart.saveHtml(folderOutput + "/9_Testing_DifferencesHistogram.html", null).Invoke(histogramPlot);
   GenericChart maPlot = App.Plotting.plotMA(FSharpList<string>.Empty, plotData);
-  GenericChart chart_2 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(maPlot);
-  Chart.saveHtml(folderOutput + "/10_Testing_MAPlot.html", null).Invoke(chart_2);
+  GenericChart maPlotStyled = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(maPlot);
+  Chart.saveHtml(folderOutput + "/10_Testing_MAPlot.html", null).Invoke(maPlotStyled);
   GenericChart volcanoPlot = App.Plotting.plotVulcano<string>(FSharpList<string>.Empty, plotData);
-  GenericChart chart_3 = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(volcanoPlot);
-  Chart.saveHtml(folderOutput + "/11_Testing_VulcanoPlot.html", null).Invoke(chart_3);
+  GenericChart volcanoPlotStyled = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(volcanoPlot);
+  Chart.saveHtml(folderOutput + "/11_Testing_VulcanoPlot.html", null).Invoke(volcanoPlotStyled);
   // Row keys are written as the first column under the header "Protein".
   completeAnnotated.SaveCsv(folderOutput + "/Analysis_complete.tsv", true, new string[] { "Protein" }, '\t', null);
   // The raw command-line arguments are written one per line, and an existing file is overwritten.
@@ -426,7 +426,7 @@ public static int Main(string[] args) {
   PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string[], Unit>>(Console.Out, new PrintfFormat<FSharpFunc<string[], Unit>, TextWriter, Unit, Unit, string[]>("%A")).Invoke(args);
   ParseResults<WorkflowArgs> results = parser.ParseCommandLine(FSharpOption<string[]>.Some(args), null, null, null);
   // Mandatory arguments: GetResult fails when they are absent.
-  string indexPath = results.GetResult<string>(ArgumentWithValue("InputPath"), null, null);
+  string inputPath = results.GetResult<string>(ArgumentWithValue("InputPath"), null, null);
   string arcPath = results.GetResult<string>(ArgumentWithValue("ArcPath"), null, null);
   string workDir = results.GetResult<string>(ArgumentWithValue("RunID"), null, null);
   string mappingFilePath = results.GetResult<string>(ArgumentWithValue("MappingFilePath"), null, null);
@@ -442,10 +442,10 @@ public static int Main(string[] args) {
   FSharpOption<string> fdrStringOption = results.TryGetResult<string>(ArgumentWithValue("FDR"), null);
   double fdrParsedOption;
   if (fdrStringOption != null) {
-    string patternInput = fdrStringOption.Value;
+    string fdrString = fdrStringOption.Value;
     // Underscores are stripped and the invariant culture is used, so the decimal mark is always
     // '.'. For example, "1_000e-5" parses as 0.01. Thousands separators are not accepted.
-    fdrParsedOption = double.Parse(patternInput == null ? null : patternInput.Replace("_", ""), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
+    fdrParsedOption = double.Parse(fdrString == null ? null : fdrString.Replace("_", ""), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
   } else {
     fdrParsedOption = 0.01;
   }
@@ -463,7 +463,7 @@ public static int Main(string[] args) {
   string annotatedPath = workDir + "/AnnotatedResult.tsv";
   // This column list must match annotationColumns in RunAnalysis, which selects the same names
   // from the annotated file.
-  App.Annotate.Data.annotateAndWriteData(mappingTable, indexPath, "\t", identifierColumnHeader, ProteinIdNormalizer.Instance, new string[] { "Synonym", "MapMan", "MapManDescription", "GO", "GODescription", "Localization", "Synonym_Phytozome_61", "GeneName_Phytozome_61", "Description_Phytozome_61" }, ";", "|", annotatedPath);
+  App.Annotate.Data.annotateAndWriteData(mappingTable, inputPath, "\t", identifierColumnHeader, ProteinIdNormalizer.Instance, new string[] { "Synonym", "MapMan", "MapManDescription", "GO", "GODescription", "Localization", "Synonym_Phytozome_61", "GeneName_Phytozome_61", "Description_Phytozome_61" }, ";", "|", annotatedPath);
   Console.WriteLine("Finished Annotation");
   // With keepColumn false, the identifier column becomes the row key and is dropped from the
   // columns.
@@ -861,10 +861,10 @@ public static int Main(string[] args) {
     }
   }
 
-  internal sealed partial class BaitControlStdMapper : OptimizedClosures.FSharpFunc<string, ObjectSeries<string>, double> {
+  internal sealed partial class BaitControlMaxMeanMapper : OptimizedClosures.FSharpFunc<string, ObjectSeries<string>, double> {
     public string[] allColsOfIBait;
     public string[] allColsOfIControl;
-    internal BaitControlStdMapper(string[] allColsOfIBait, string[] allColsOfIControl) {
+    internal BaitControlMaxMeanMapper(string[] allColsOfIBait, string[] allColsOfIControl) {
       this.allColsOfIBait = allColsOfIBait;
       this.allColsOfIControl = allColsOfIControl;
     }

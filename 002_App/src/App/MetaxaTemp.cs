@@ -1494,31 +1494,31 @@ namespace App
           Frame<string, string> normalizedTarget = Deedle.FrameUtils.fromColumns<string, string, Series<string, double>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, correctedColumns);
 
           // Per-sample median of the input, using only features with no missing value.
-          GenericChart chart1 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(data)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-          GenericChart initialMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of Initial Abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart1));
+          GenericChart initialMediansColumns = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(data)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart initialMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of Initial Abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(initialMediansColumns));
 
-          GenericChart chart2 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(correctionFactorPerSample), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-          GenericChart correctionFactors = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor."), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart2));
+          GenericChart correctionFactorColumns = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(correctionFactorPerSample), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart correctionFactors = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Correction Factor."), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(correctionFactorColumns));
 
           // The same medians after correction.
-          GenericChart chart3 = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(normalizedTarget)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-          GenericChart correctedMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of corrected abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(chart3));
+          GenericChart correctedMediansColumns = Plotly.NET.Chart2D_Bar.Chart.Column<string, double, IConvertible, IConvertible, IConvertible>(Series.GetObservations<string, double>(Deedle.Stats.median<string, string>(FrameModule.DropSparseRows<string, string>(FrameModule.Transpose<string, string>(normalizedTarget)))), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+          GenericChart correctedMedians = Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("Median of corrected abundances"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("SampleId"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(correctedMediansColumns));
 
           return new Tuple<Frame<string, string>, GenericChart, GenericChart, GenericChart>(normalizedTarget, initialMedians, correctionFactors, correctedMedians);
         }
 
         [Serializable]
-        internal sealed class GeometricMeanNormalizer : OptimizedClosures.FSharpFunc<string, double, double>
+        internal sealed class MedianNormalizer : OptimizedClosures.FSharpFunc<string, double, double>
         {
-          public double geometricMeanAcrossAllSamples;
+          public double median;
 
-          internal GeometricMeanNormalizer(double geometricMeanAcrossAllSamples) => this.geometricMeanAcrossAllSamples = geometricMeanAcrossAllSamples;
+          internal MedianNormalizer(double median) => this.median = median;
 
           /// <summary>
           /// Divides each value by the number given at construction, which MedianRatioCalculator
           /// sets to the feature's median.
           /// </summary>
-          public override sealed double Invoke(string x, double sample) => sample / this.geometricMeanAcrossAllSamples;
+          public override sealed double Invoke(string x, double sample) => sample / this.median;
         }
 
         [Serializable]
@@ -1546,7 +1546,7 @@ namespace App
             }
             else
               median = double.NaN;
-            return Series.Map<string, double, double>(new GeometricMeanNormalizer(median), s);
+            return Series.Map<string, double, double>(new MedianNormalizer(median), s);
           }
 
           internal static readonly MedianRatioCalculator Instance = new MedianRatioCalculator();

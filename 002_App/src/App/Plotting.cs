@@ -27,19 +27,19 @@ namespace App
             // every row would be remapped for each trace.
             var values = tmp.ToArray();
             // all
-            var chart8 = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+            var allPoints = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
-            var chart10 = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
+            var candidatePoints = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
                 Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanAbundance), values.Where(x => x.IsCandidate).Select(x => x.MeanR), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
             // filter highlight
-            var chart11 = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
+            var highlightedPoints = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
                 Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanAbundance), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)), FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight), null, null, null, null, null, null, null, null, null, null, null, null, null, null));
 
-            var l = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+            var chart = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
                 Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
-                    Chart.combine(new[] { chart8, chart10, chart11 })));
+                    Chart.combine(new[] { allPoints, candidatePoints, highlightedPoints })));
 
-            return l;
+            return chart;
         }
         /// <summary>
         /// The row key type is left generic because only column values are read. The y value is
@@ -53,18 +53,18 @@ namespace App
             // Materialised once for the same reason as in plotMA.
             var values = tmp.ToArray();
             // all
-            var chart12 = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanR), values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+            var allPoints = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanR), values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
-            var chart13 = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
+            var candidatePoints = Chart.withTraceInfo(FSharpOption<string>.Some("candidatesNoStabw"), null, null, null, null, null).Invoke(
                 Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => x.IsCandidate).Select(x => x.MeanR), values.Where(x => x.IsCandidate).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => x.IsCandidate).Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
             // filter highlight
-            var chart15 = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
+            var highlightedPoints = Chart.withTraceInfo(FSharpOption<string>.Some("candidates Reci"), null, null, null, null, null).Invoke(
                 Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.MeanR), values.Where(x => highlightList.Contains(x.ProtName)).Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), FSharpOption<string>.Some("points"), null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Where(x => highlightList.Contains(x.ProtName)).Select(x => x.ProtName)), FSharpOption<StyleParam.TextPosition>.Some(StyleParam.TextPosition.TopRight), null, null, null, null, null, null, null, null, null, null, null, null, null, null));
 
-            var l = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
+            var chart = Chart.withXAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(Mean intensity)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
                 Chart.withYAxisStyle<IConvertible, IConvertible, IConvertible>(FSharpOption<string>.Some("log2(bait)-log2(control)"), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null).Invoke(
-                    Chart.combine(new[] { chart12, chart13, chart15 })));
-            return l;
+                    Chart.combine(new[] { allPoints, candidatePoints, highlightedPoints })));
+            return chart;
         }
         public static GenericChart plotHisto(Frame<string, string> f)
         {
