@@ -33,7 +33,7 @@ public class AppTests
     static string NewRunId() => Path.Combine(Path.GetTempPath(), "app-test-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
-    public void P1_to_P4_the_workflow_annotates_tests_and_writes_every_file()
+    public void The_workflow_annotates_tests_and_writes_every_file()
     {
         string runId = NewRunId();
         string[] args = StartArgs(runId);
@@ -68,7 +68,7 @@ public class AppTests
     }
 
     [Fact]
-    public void P4_performnormalization_equalizes_the_samples_and_fdr_0_calls_nothing()
+    public void Performnormalization_equalizes_the_samples_and_fdr_0_calls_nothing()
     {
         string runId = NewRunId();
         var (code, output) = RunMain(StartArgs(runId, "--performnormalization", "--fdr", "0"));
@@ -82,14 +82,14 @@ public class AppTests
     }
 
     [Fact]
-    public void P1_a_missing_mandatory_argument_stops_with_Argus_message()
+    public void A_missing_mandatory_argument_stops_with_Argus_message()
     {
         var error = Assert.ThrowsAny<Exception>(() => RunMain("--inputpath", DataPath("proteins.tsv")));
         Assert.Contains("missing argument '--arcpath'", error.Message);
     }
 
     [Fact]
-    public void P2_annotation_cuts_and_splits_ids_joins_values_and_warns_for_unknown_ids()
+    public void Annotation_cuts_and_splits_ids_joins_values_and_warns_for_unknown_ids()
     {
         string outputPath = Path.GetTempFileName();
         var mapping = App.Annotate.Mapping.readMapping(DataPath("mapping.tsv"), "\t", "Identifier");
@@ -110,7 +110,7 @@ public class AppTests
     }
 
     [Fact]
-    public void P2_the_column_separator_must_differ_from_the_inner_separators()
+    public void The_column_separator_must_differ_from_the_inner_separators()
     {
         var mapping = App.Annotate.Mapping.readMapping(DataPath("mapping.tsv"), "\t", "Identifier");
         var ids = Assert.Throws<Exception>(() => App.Annotate.Data.annotateAndWriteData(mapping, DataPath("proteins.tsv"), ";", "Protein", Program.ProteinIdNormalizer.Instance, new[] { "Synonym" }, ";", "|", Path.GetTempFileName()));
@@ -120,7 +120,7 @@ public class AppTests
     }
 
     [Fact]
-    public void P3_the_arc_gives_the_final_samples_with_their_groups_and_replicates()
+    public void The_arc_gives_the_final_samples_with_their_groups_and_replicates()
     {
         var qi = QInvestigation.fromInvestigation(arcIO.NET.Investigation.fromArcFolder(DataPath("arc")));
         var nodes = qi.LastNodes.ToArray();
@@ -130,7 +130,7 @@ public class AppTests
     }
 
     [Fact]
-    public void P4_imputation_draws_gaps_around_the_low_mean_or_the_series_mean_with_the_cv_spread()
+    public void Imputation_draws_gaps_around_the_low_mean_or_the_series_mean_with_the_cv_spread()
     {
         var sample = FuncConvert.FromFunc<double, double, double>((mu, sigma) => mu + sigma);
         var halfCv = FuncConvert.FromFunc<double, double>(mean => 0.5);

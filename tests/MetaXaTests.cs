@@ -45,7 +45,7 @@ public class MetaXaTests
         FuncConvert.FromFunc<IEnumerable<double>, FSharpFunc<IEnumerable<double>, double>>(a => FuncConvert.FromFunc<IEnumerable<double>, double>(b => a.Average() - b.Average()));
 
     [Fact]
-    public void L1_groups_by_factor_levels_and_sorts_inside_and_across_groups()
+    public void Groups_by_factor_levels_and_sorts_inside_and_across_groups()
     {
         var grouped = Grouped();
         Assert.Equal(new[] { ("ctrl", "S4"), ("ctrl", "S6"), ("ctrl", "S2"), ("heat", "S3"), ("heat", "S1"), ("heat", "S5") },
@@ -55,14 +55,14 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L1_a_grouped_sample_with_no_data_row_fails()
+    public void A_grouped_sample_with_no_data_row_fails()
     {
         var data = Data(("G1", new[] { 1.0, 2.0, 3.0, 4.0, 5.0, 6.0 })).Rows[new[] { "S1", "S2", "S3", "S4", "S5" }];
         Assert.ThrowsAny<Exception>(() => MetaXaCore.Group.groupRowsByGroupedFactors(GroupedDesign(), data).Print());
     }
 
     [Fact]
-    public void L2_maps_each_group_column_on_its_own()
+    public void Maps_each_group_column_on_its_own()
     {
         var centred = MetaXaCore.Map.mapColWiseGroupedByFactorLevels(
             FuncConvert.FromFunc<IEnumerable<double>, IEnumerable<double>>(xs => { double m = xs.Average(); return xs.Select(x => x - m).ToArray(); }), Grouped());
@@ -80,7 +80,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L3_folds_each_group_to_one_row()
+    public void Folds_each_group_to_one_row()
     {
         var means = MetaXaCore.Fold.foldColWiseGroupedByFactorLevels(FuncConvert.FromFunc<IEnumerable<double>, double>(xs => xs.Average()), Grouped());
         Assert.Equal(new[] { "ctrl", "heat" }, means.RowKeys);
@@ -90,7 +90,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L4_splits_data_rows_by_group()
+    public void Splits_data_rows_by_group()
     {
         var parts = MetaXaCore.Split.splitByGroupedFactors(GroupedDesign(), Data(("G1", new[] { 1.0, 2.0, 3.0, 4.0, 5.0, 6.0 }))).ToArray();
         Assert.Equal(new[] { "heat", "ctrl" }, parts.Select(p => p.Item1));
@@ -99,7 +99,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L5_contrasts_name_the_first_group_first_and_subtract_in_that_order()
+    public void Contrasts_name_the_first_group_first_and_subtract_in_that_order()
     {
         var contrasts = MetaXaCore.Contrast.computeColumnWiseGroupedByFactorLevels("diff", Difference, Grouped());
         Assert.Equal(new[] { "diff_ctrl_vs_heat" }, contrasts.ColumnKeys);
@@ -114,7 +114,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L5_three_groups_give_three_pairs_in_group_order()
+    public void Three_groups_give_three_pairs_in_group_order()
     {
         var design = new FrameBuilder.Columns<string, string>();
         design.Add("T", new Series<string, string>(Samples, new[] { "a", "a", "b", "b", "c", "c" }));
@@ -128,7 +128,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L6_samples_every_value_with_the_learned_spread_and_drops_spread_outliers_from_the_fit()
+    public void Samples_every_value_with_the_learned_spread_and_drops_spread_outliers_from_the_fit()
     {
         // Eight columns with moderate spread and one with a far larger one.
         var columns = new FrameBuilder.Columns<string, string>();
@@ -154,7 +154,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L7_median_of_ratios_removes_known_size_factors()
+    public void Median_of_ratios_removes_known_size_factors()
     {
         // S2 is S1 sequenced twice as deep, S3 half as deep.
         var profile = new[] { 10.0, 20.0, 40.0, 80.0 };
@@ -174,7 +174,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L8_post_hoc_tests_separate_different_groups_from_equal_ones()
+    public void Post_hoc_tests_separate_different_groups_from_equal_ones()
     {
         double[][] contrasts = { new[] { 1.0, -1.0, 0.0 }, new[] { 1.0, 0.0, -1.0 } };
         double[][] data = { new[] { 10.0, 11.0, 12.0, 10.5 }, new[] { 10.2, 11.1, 11.8, 10.6 }, new[] { 30.0, 31.0, 32.0, 30.5 } };
@@ -190,7 +190,7 @@ public class MetaXaTests
     }
 
     [Fact]
-    public void L8_compute_column_wise_names_each_pair_and_tests_each_column()
+    public void Compute_column_wise_names_each_pair_and_tests_each_column()
     {
         var result = Stats.Testing.AcrossLevels.OneWayAnova.computeColumnWise(
             FuncConvert.FromFunc<double[][], double[][], double[]>(Stats.Testing.AcrossLevels.OneWayAnova.hays), Grouped());

@@ -20,55 +20,55 @@ genes.Add("G3", new Series<string, double>(samples, new[] { 5.0, 6.0, 5.5, 15.0,
 genes.Add("G4", new Series<string, double>(samples, new[] { 40.0, 42.0, 41.0, 39.0, 43.0, 40.0 }));
 Frame<string, string> data = genes.Frame;
 
-// L1 Group
+// Group
 var byRep = FuncConvert.FromFunc<ObjectSeries<string>, int>(s => int.Parse(s.GetAs<string>("Rep")));
 var byTreatment = FuncConvert.FromFunc<ObjectSeries<string>, int>(s => s.GetAs<string>("Treatment") == "ctrl" ? 0 : 1);
 var joinLevels = FuncConvert.FromFunc<IEnumerable<string>, string>(levels => string.Join("_", levels));
 var groupedDesign = MetaXaCore.Group.groupAndSortByFactorLevels(byRep, byTreatment, new[] { "Treatment" }, joinLevels, columnData);
 var grouped = MetaXaCore.Group.groupRowsByGroupedFactors(groupedDesign, data);
-Console.WriteLine("L1 groupAndSortByFactorLevels / groupRowsByGroupedFactors:");
+Console.WriteLine("groupAndSortByFactorLevels / groupRowsByGroupedFactors:");
 grouped.Print();
 
-// L2 Map
+// Map
 var centre = FuncConvert.FromFunc<IEnumerable<double>, IEnumerable<double>>(xs => { double m = xs.Average(); return xs.Select(x => x - m).ToArray(); });
-Console.WriteLine("L2 mapColWiseGroupedByFactorLevels (centred per group):");
+Console.WriteLine("mapColWiseGroupedByFactorLevels (centred per group):");
 MetaXaCore.Map.mapColWiseGroupedByFactorLevels(centre, grouped).Print();
-Console.WriteLine("L2 mapMatrixTransformGroupedByFactorLevels (identity):");
+Console.WriteLine("mapMatrixTransformGroupedByFactorLevels (identity):");
 MetaXaCore.Map.mapMatrixTransformGroupedByFactorLevels(FuncConvert.FromFunc<FSharp.Stats.Matrix<double>, FSharp.Stats.Matrix<double>>(m => m), grouped).Print();
 
-// L3 Fold
-Console.WriteLine("L3 foldGroupedFactorLevels:");
+// Fold
+Console.WriteLine("foldGroupedFactorLevels:");
 MetaXaCore.Fold.foldGroupedFactorLevels(groupedDesign).Print();
-Console.WriteLine("L3 foldColWiseGroupedByFactorLevels (mean):");
+Console.WriteLine("foldColWiseGroupedByFactorLevels (mean):");
 MetaXaCore.Fold.foldColWiseGroupedByFactorLevels(FuncConvert.FromFunc<IEnumerable<double>, double>(xs => xs.Average()), grouped).Print();
 
-// L4 Split
-Console.WriteLine("L4 splitByGroupedFactors:");
+// Split
+Console.WriteLine("splitByGroupedFactors:");
 foreach (var part in MetaXaCore.Split.splitByGroupedFactors(groupedDesign, data))
     Console.WriteLine(part.Item1 + ": " + string.Join(", ", part.Item2.RowKeys));
 
-// L5 Contrast
+// Contrast
 var difference = FuncConvert.FromFunc<IEnumerable<double>, FSharpFunc<IEnumerable<double>, double>>(a => FuncConvert.FromFunc<IEnumerable<double>, double>(b => a.Average() - b.Average()));
-Console.WriteLine("L5 computeColumnWiseGroupedByFactorLevels:");
+Console.WriteLine("computeColumnWiseGroupedByFactorLevels:");
 MetaXaCore.Contrast.computeColumnWiseGroupedByFactorLevels("diff", difference, grouped).Print();
-Console.WriteLine("L5 computeMatrixColumnWiseGroupedByFactorLevels (first column):");
+Console.WriteLine("computeMatrixColumnWiseGroupedByFactorLevels (first column):");
 MetaXaCore.Contrast.computeMatrixColumnWiseGroupedByFactorLevels(difference, grouped).First().Print();
 
-// L6 Imputation: a normal draw around each value, spread from the median CV.
+// Imputation: a normal draw around each value, spread from the mean CV.
 var sample = FuncConvert.FromFunc<double, double, double>((mu, sigma) => FSharp.Stats.Distributions.Continuous.Normal.Sample(mu, sigma));
 var learn = FuncConvert.FromFunc<IEnumerable<Tuple<double, double>>, FSharpFunc<double, double>>(pairs => { double cv = pairs.Select(p => p.Item2).DefaultIfEmpty(0.0).Average(); return FuncConvert.FromFunc<double, double>(x => cv); });
-Console.WriteLine("L6 computeColumnWiseUsing:");
+Console.WriteLine("computeColumnWiseUsing:");
 Stats.Imputation.SimpleSampling.computeColumnWiseUsing(sample, 2, FSharpOption<double>.Some(0.1), learn, grouped).Print();
 
-// L7 Normalization
-Console.WriteLine("L7 medianOfRatiosWide:");
+// Normalization
+Console.WriteLine("medianOfRatiosWide:");
 Stats.Normalization.Global.MedianOfRatios.medianOfRatiosWide(data).Print();
 
-// L8 Testing
+// Testing
 double[][] contrasts = { new[] { 1.0, -1.0 } };
 double[][] groups = { new[] { 10.0, 11.0, 12.0 }, new[] { 30.0, 31.0, 33.0 } };
-Console.WriteLine("L8 hays: " + string.Join(", ", Stats.Testing.AcrossLevels.OneWayAnova.hays(contrasts, groups)));
-Console.WriteLine("L8 tukey: " + string.Join(", ", Stats.Testing.AcrossLevels.OneWayAnova.tukey(contrasts, groups)));
+Console.WriteLine("hays: " + string.Join(", ", Stats.Testing.AcrossLevels.OneWayAnova.hays(contrasts, groups)));
+Console.WriteLine("tukey: " + string.Join(", ", Stats.Testing.AcrossLevels.OneWayAnova.tukey(contrasts, groups)));
 var tukey = FuncConvert.FromFunc<double[][], double[][], double[]>(Stats.Testing.AcrossLevels.OneWayAnova.tukey);
-Console.WriteLine("L8 computeColumnWise:");
+Console.WriteLine("computeColumnWise:");
 Stats.Testing.AcrossLevels.OneWayAnova.computeColumnWise(tukey, grouped).Print();
