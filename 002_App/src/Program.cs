@@ -368,7 +368,7 @@ internal static void RunAnalysis(string[] args, string runID, double fdr, bool p
   Frame<string, string> completeAnnotated = complete.Join(annotation, JoinKind.Outer, Lookup.Exact);
   string folderOutput = Path.Combine(new string[] { runID, baitGroup });
   // CreateDirectory also succeeds when the folder already exists.
-  DirectoryInfo outputFolder = Directory.CreateDirectory(folderOutput);
+  Directory.CreateDirectory(folderOutput);
   GenericChart beforePlot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(before);
   Chart.saveHtml(folderOutput + "/1_Norm_PreNormGlobalAbundanceChart.html", null).Invoke(beforePlot);
   GenericChart correctionGCplot = Chart.withTemplate(ChartTemplates.lightMirrored).Invoke(correctionGC);
@@ -440,20 +440,19 @@ public static int Main(string[] args) {
     identifierColumnHeader = "Protein";
   }
   FSharpOption<string> fdrStringOption = results.TryGetResult<string>(ArgumentWithValue("FDR"), null);
-  double fdrParsedOption;
+  double fdr;
   if (fdrStringOption != null) {
     string fdrString = fdrStringOption.Value;
     // Underscores are stripped and the invariant culture is used, so the decimal mark is always
     // '.'. For example, "1_000e-5" parses as 0.01. Thousands separators are not accepted.
-    fdrParsedOption = double.Parse(fdrString == null ? null : fdrString.Replace("_", ""), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
+    fdr = double.Parse(fdrString == null ? null : fdrString.Replace("_", ""), NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
   } else {
-    fdrParsedOption = 0.01;
+    fdr = 0.01;
   }
-  double fdr = fdrParsedOption;
   // The flag is true exactly when the argument is present on the command line.
   bool performNorm = results.TryGetResult(ArgumentFlag("PerformNormalization"), null) != null;
   /* Prepare Output */
-  DirectoryInfo outputFolder = Directory.CreateDirectory(workDir);
+  Directory.CreateDirectory(workDir);
   /* Read ARC */
   QInvestigation qinvestigation = QInvestigation.fromInvestigation(arcIO.NET.Investigation.fromArcFolder(arcPath));
   QNode[] lastNodes = ArrayModule.OfSeq<QNode>(((QProcessSequence)qinvestigation).LastNodes);

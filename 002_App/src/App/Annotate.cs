@@ -130,8 +130,8 @@ namespace App
                     } else
                     {
                         var fprintfFormat = new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, Microsoft.FSharp.Core.Unit>, TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, string>("Warning: The following id could not be found within mapping file: %s");
-                        var arg = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(Console.Out, fprintfFormat);
-                        arg.Invoke(truncatedId);
+                        var printWarning = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(Console.Out, fprintfFormat);
+                        printWarning.Invoke(truncatedId);
                         // Null is how None is represented for FSharpOption, which tells Choose to
                         // skip this id.
                         return null;
