@@ -15,7 +15,7 @@ namespace MetaXa
             {
                 // Every row sharing an outer key collapses to its first value, which assumes the
                 // values repeated inside one group are identical.
-                return Deedle.FrameModule.ApplyLevel<Tuple<a, b>, a, object, c>(FuncConvert.FromFunc<Tuple<a, b>, a>(tupledArg => tupledArg.Item1), FuncConvert.FromFunc<Deedle.Series<Tuple<a, b>, object>, object>(s => s.GetAt(0)), columnDataGrouped);
+                return Deedle.FrameModule.ApplyLevel<Tuple<a, b>, a, object, c>(FuncConvert.FromFunc<Tuple<a, b>, a>(key => key.Item1), FuncConvert.FromFunc<Deedle.Series<Tuple<a, b>, object>, object>(s => s.GetAt(0)), columnDataGrouped);
             }
 
             /// <summary>

@@ -22,14 +22,14 @@ namespace MetaXa
                 // equal sort values keep their earlier order.
                 Deedle.Frame<Tuple<string, string>, string> innerSorted = Deedle.FrameModule.Unnest(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Frame<string, string>>((k, f) =>
                 {
-                    Tuple<string, Deedle.ObjectSeries<string>>[] rows = ArrayModule.OfSeq(SeqModule.SortBy(FuncConvert.FromFunc<Tuple<string, Deedle.ObjectSeries<string>>, int>(tupledArg => innerGroupSorting.Invoke(tupledArg.Item2)), Deedle.Series.GetObservations(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, Deedle.ObjectSeries<string>>((rowKey, s) => s), f.Rows))));
+                    Tuple<string, Deedle.ObjectSeries<string>>[] rows = ArrayModule.OfSeq(SeqModule.SortBy(FuncConvert.FromFunc<Tuple<string, Deedle.ObjectSeries<string>>, int>(row => innerGroupSorting.Invoke(row.Item2)), Deedle.Series.GetObservations(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.ObjectSeries<string>, Deedle.ObjectSeries<string>>((rowKey, s) => s), f.Rows))));
                     return Deedle.FrameUtils.fromRows<string, string, Deedle.ObjectSeries<string>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, new Deedle.Series<string, Deedle.ObjectSeries<string>>(rows.Select(r => r.Item1), rows.Select(r => r.Item2)));
                 }), Deedle.FrameModule.Nest(grouped)));
 
                 // The whole frame is then sorted by outerGroupSorting on each row, so this should
                 // give the same value for every row of a group, otherwise groups get split apart
                 // in the result.
-                Tuple<Tuple<string, string>, Deedle.ObjectSeries<string>>[] sortedRows = ArrayModule.OfSeq(SeqModule.SortBy(FuncConvert.FromFunc<Tuple<Tuple<string, string>, Deedle.ObjectSeries<string>>, int>(tupledArg => outerGroupSorting.Invoke(tupledArg.Item2)), Deedle.Series.GetObservations(Deedle.Series.Map(FuncConvert.FromFunc<Tuple<string, string>, Deedle.ObjectSeries<string>, Deedle.ObjectSeries<string>>((k, s) => s), innerSorted.Rows))));
+                Tuple<Tuple<string, string>, Deedle.ObjectSeries<string>>[] sortedRows = ArrayModule.OfSeq(SeqModule.SortBy(FuncConvert.FromFunc<Tuple<Tuple<string, string>, Deedle.ObjectSeries<string>>, int>(row => outerGroupSorting.Invoke(row.Item2)), Deedle.Series.GetObservations(Deedle.Series.Map(FuncConvert.FromFunc<Tuple<string, string>, Deedle.ObjectSeries<string>, Deedle.ObjectSeries<string>>((k, s) => s), innerSorted.Rows))));
                 Deedle.Frame<Tuple<string, string>, string> sorted = Deedle.FrameUtils.fromRows<Tuple<string, string>, string, Deedle.ObjectSeries<string>>(Deedle.Indices.Linear.LinearIndexBuilder.Instance, Deedle.Vectors.ArrayVector.ArrayVectorBuilder.Instance, new Deedle.Series<Tuple<string, string>, Deedle.ObjectSeries<string>>(sortedRows.Select(r => r.Item1), sortedRows.Select(r => r.Item2)));
                 // Keeps only the factor columns, dropping any other sample annotation.
                 return sorted.Columns[colDataFactorCols];

@@ -15,7 +15,7 @@ namespace MetaXa
             {
                 // Removing the group part of the key after Unnest assumes each sample key appears
                 // in only one group, or duplicate row keys would follow.
-                return Deedle.FrameModule.SelectRowKeys(FuncConvert.FromFunc<Tuple<string, string>, string>(tupledArg => tupledArg.Item2), Deedle.FrameModule.Unnest(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Frame<string, string>>((newKey, data) =>
+                return Deedle.FrameModule.SelectRowKeys(FuncConvert.FromFunc<Tuple<string, string>, string>(key => key.Item2), Deedle.FrameModule.Unnest(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Frame<string, string>>((newKey, data) =>
                 {
                     Deedle.Series<string, Deedle.Series<string, double>> columns = Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Series<string, double>, Deedle.Series<string, double>>((geneId, d) =>
                     {
@@ -36,7 +36,7 @@ namespace MetaXa
             /// </summary>
             public static Deedle.Frame<string, string> mapMatrixTransformGroupedByFactorLevels(FSharpFunc<FSharp.Stats.Matrix<double>, FSharp.Stats.Matrix<double>> operation, Deedle.Frame<Tuple<string, string>, string> grouped)
             {
-                return Deedle.FrameModule.SelectRowKeys(FuncConvert.FromFunc<Tuple<string, string>, string>(tupledArg => tupledArg.Item2), Deedle.FrameModule.Unnest(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Frame<string, string>>((newKey, data) =>
+                return Deedle.FrameModule.SelectRowKeys(FuncConvert.FromFunc<Tuple<string, string>, string>(key => key.Item2), Deedle.FrameModule.Unnest(Deedle.Series.Map(FuncConvert.FromFunc<string, Deedle.Frame<string, string>, Deedle.Frame<string, string>>((newKey, data) =>
                 {
                     // Missing cells become NaN before the matrix is built, so the matrix is always
                     // dense.

@@ -1345,7 +1345,7 @@ namespace App
           {
           }
 
-          public override sealed bool Invoke(Tuple<string, double[]> tupledArg) => tupledArg.Item2.Length > 1;
+          public override sealed bool Invoke(Tuple<string, double[]> group) => group.Item2.Length > 1;
 
           internal static readonly MultiSampleGroupFilter Instance = new MultiSampleGroupFilter();
         }
