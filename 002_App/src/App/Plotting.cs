@@ -22,10 +22,9 @@ namespace App
         public static GenericChart plotMA(FSharpList<string> highlightList, Frame<string, string> f)
         {
             // retrieve data
-            var tmp = f.Rows.Values.Select(RowToStatMapper);
             // Materialised once because the array is enumerated several times below; without it
             // every row would be remapped for each trace.
-            var values = tmp.ToArray();
+            var values = f.Rows.Values.Select(RowToStatMapper).ToArray();
             // all
             var allPoints = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanAbundance), values.Select(x => x.MeanR), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
@@ -49,9 +48,8 @@ namespace App
         public static GenericChart plotVulcano<a>(FSharpList<string> highlightList, Frame<a, string> f)
         {
             // retrieve data
-            var tmp = f.Rows.Values.Select(RowToStatWithQMapper);
             // Materialised once for the same reason as in plotMA.
-            var values = tmp.ToArray();
+            var values = f.Rows.Values.Select(RowToStatWithQMapper).ToArray();
             // all
             var allPoints = Plotly.NET.Chart2D_Scatter.Chart.Point<double, double, string>(values.Select(x => x.MeanR), values.Select(x => -Math.Log10(x.QVal)).Select(x => (x == double.PositiveInfinity) ? 4 : x), null, null, null, null, null, FSharpOption<IEnumerable<string>>.Some(values.Select(x => x.ProtName)), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
             // filter candidates
@@ -69,8 +67,7 @@ namespace App
         public static GenericChart plotHisto(Frame<string, string> f)
         {
             // retrieve data
-            var tmp = f.Rows.Values.Select(RowToStatNoNameMapper);
-            var values = tmp.ToArray();
+            var values = f.Rows.Values.Select(RowToStatNoNameMapper).ToArray();
             // frequency
             var frequencies = values.Select(x => x.MeanR).Where(x => !double.IsNaN(x)).ToArray();
             // NaN ratios are dropped first so they cannot reach the bandwidth or the bins. nrd0
